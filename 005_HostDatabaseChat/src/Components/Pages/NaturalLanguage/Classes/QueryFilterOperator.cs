@@ -1,0 +1,25 @@
+namespace Host.DatabaseChat.Components.Pages.NaturalLanguage.Classes
+{
+    /// <summary>
+    /// Declared in the file named after FeedbackRequest; the last three members take two or more
+    /// values rather than one.
+    /// </summary>
+    public enum QueryFilterOperator
+    {
+        Equals,
+        NotEquals,
+        GreaterThan,
+        GreaterThanOrEqual,
+        LessThan,
+        LessThanOrEqual,
+        Contains,
+        DoesNotContain,
+        StartsWith,
+        EndsWith,
+        IsNull,
+        IsNotNull,
+        Between,
+        In,
+        NotIn
+    }
+}

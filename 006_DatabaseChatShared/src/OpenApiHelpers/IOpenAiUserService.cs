@@ -1,0 +1,25 @@
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using DatabaseChat.DataContracts.Models;
+using Humanizer;
+using Microsoft.Extensions.Configuration;
+
+#pragma warning disable OPENAI001
+#pragma warning disable OPENAI0001
+using OpenAI.Responses;
+
+namespace DatabaseChat.Shared.OpenApiHelpers;
+
+/// <summary>
+/// Used by SqlGenerationService to send prompts and get back the reply text.
+/// </summary>
+public interface IOpenAiUserService
+{
+    /// <summary>
+    /// Sends a prompt to OpenAI and returns the response text.
+    /// </summary>
+    Task<string> AskAsync(string prompt, CancellationToken cancellationToken = default);
+}
