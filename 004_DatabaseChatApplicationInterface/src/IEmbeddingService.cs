@@ -1,0 +1,6 @@
+namespace DatabaseChat.Application.Interfaces
+{
+    public interface IEmbeddingService
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace DatabaseChat.Application.Interfaces
+{
+    public interface IVectorStore
+    {
+        Task<string> Search(string vector);
+    }
+}
