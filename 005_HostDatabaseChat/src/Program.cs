@@ -67,7 +67,7 @@ public class Program
             builder.Services.Configure<DatabaseChat.Domain.DataContracts.ServerInfoOptions>(builder.Configuration.GetSection("ServerInfo"));
 
 
-            builder.Services.AddDbContext<DatabaseChat.Persistence.ApplicationDbContext>(options =>
+            builder.Services.AddDbContext<DatabaseChat.Infrastructure.Data.SqlServer.EfCore.Context.ApplicationDbContext>(options =>
                     options.UseNpgsql(serverInfo.DefaultConnection),
                 contextLifetime: ServiceLifetime.Scoped,
                 optionsLifetime: ServiceLifetime.Scoped);
@@ -79,6 +79,7 @@ public class Program
             builder.Services.AddScoped<DatabaseChat.Shared.Llm_Vector.IChatRepository, DatabaseChat.Shared.Llm_Vector.ChatRepository>();
 
 
+            AuthStandIn.AuthStandInExtensions.AddAuthStandIn(builder.Services);
             builder.Services.AddAuthorization(options =>
             {
                 options.AddPolicy("AdminOnly", policy =>
@@ -156,9 +157,8 @@ public class Program
             // Register the state service
             builder.Services.AddScoped<QueryBuilderState>();
 
-            StartupStatusService startupStatus = new StartupStatusService();
-           
             var app = builder.Build();
+            StartupStatusService startupStatus = app.Services.GetRequiredService<StartupStatusService>();
             if (serverInfo.Mode == "Standalone")
             {
 

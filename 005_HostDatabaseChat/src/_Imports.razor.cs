@@ -1,11 +1,9 @@
 global using System.Net.Http.Json;
 global using System.Text.Json;
 global using DatabaseChat.DataContracts.Models;
-global using DatabaseChat.DataContracts.Enums;
 global using DatabaseChat.Shared.Model;
 global using Host.DatabaseChat.Models;
 global using Microsoft.AspNetCore.Components;
 global using Host.DatabaseChat.Components.Services;
 global using Microsoft.JSInterop;
-global using DatabaseChat.Domain.Interface;
 global using DatabaseChat.DataContracts.Models.NaturalLanguage;

@@ -67,7 +67,7 @@ public static class AgentExecutedQueriesBuilder
 
             try
             {
-                // Columns and rows prefer ExternalContent. rowCount, truncated, observationId and
+                // Columns and rows prefer ExternalContent. rowCount, wasTruncated, observationId and
                 // the fallback purpose are always read from Content.
                 using var doc = JsonDocument.Parse(execCall.ExternalContent ?? execCall.Content);
                 var root = doc.RootElement;
@@ -91,15 +91,15 @@ public static class AgentExecutedQueriesBuilder
             // RowCount prefers the reported rowCount. For example, rowCount 500 with 100 rows
             // returned stays 500.
             entries.Add(new ExecutedQueryView(
-                Id: observationId,
+                QueryId: observationId,
                 Purpose: displayPurpose,
                 Sql: sqlText ?? "(SQL not available)",
                 Columns: columns,
                 Rows: rows,
                 RowCount: TryGetInt(execCall.Content, "rowCount") ?? rows.Count,
-                IsTruncated: TryGetBool(execCall.Content, "truncated") == true,
+                IsTruncated: TryGetBool(execCall.Content, "wasTruncated") == true,
                 DurationMs: execCall.DurationMs,
-                ValidationState: validateCall is not null ? "Valid" : "Unknown"));
+                ValidationStatus: validateCall is not null ? "Valid" : "Unknown"));
         }
 
         return entries;

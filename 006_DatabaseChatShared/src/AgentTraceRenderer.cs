@@ -74,13 +74,13 @@ public static class AgentTraceRenderer
             // failing the whole trace view for one call.
             if (call.ToolName == "validate_sql")
             {
-                validationValid = TryGetBool(call.Content, "valid");
+                validationValid = TryGetBool(call.Content, "isValid");
             }
 
             if (call.ToolName == "execute_sql")
             {
                 resultRowCount = TryGetInt(call.Content, "rowCount");
-                resultTruncated = TryGetBool(call.Content, "truncated");
+                resultTruncated = TryGetBool(call.Content, "wasTruncated");
                 observationId = TryGetGuid(call.Content, "observationId");
                 purpose = TryGetString(call.Content, "purpose");
             }
@@ -88,7 +88,7 @@ public static class AgentTraceRenderer
             if (call.ToolName == "analyze_results")
             {
                 artifactId = TryGetGuid(call.Content, "artifactId");
-                analysisSummary = TryGetString(call.Content, "summary");
+                analysisSummary = TryGetString(call.Content, "resultColumns");
             }
         }
 

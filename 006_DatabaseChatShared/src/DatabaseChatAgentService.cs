@@ -27,7 +27,7 @@ public sealed class DatabaseChatAgentService : IDatabaseChatAgentService
         var agentRequest = AgentRunRequestBuilder.Build(
             userGoal: request.UserGoal,
             openAiApiKey: request.OpenAiApiKey,
-            selectedConnection: request.SelectedConnection,
+            selectedRow: request.SelectedConnection,
             matchingConnectionLabel: request.MatchingConnectionLabel,
             workspaces: request.Workspaces,
             sessionId: request.SessionId,

@@ -19,6 +19,7 @@ using DatabaseChat.DataContracts.Models.BusinessModels;
 using DatabaseChat.DataContracts.Models.NaturalLanguage;
 using DatabaseChat.DataContracts.Models.Security;
 using DatabaseChat.Infrastructure.Classes;
+using DatabaseChat.Infrastructure.Data.Helpers;
 using DatabaseChat.Infrastructure.Data.SqlServer.EfCore.Context;
 using DatabaseChat.Infrastructure.Data.SqlValidation;
 using DatabaseChat.Infrastructure.Data.SqlValidation.Query;
@@ -89,8 +90,8 @@ namespace DatabaseChat.Shared
         h.""AgentTerminationReason"",
         h.""AgentExecutedQueriesJson""
 FROM public.""AspNetUserHistory"" h
-	INNER JOIN ""DatabaseConnectionProfile"" p on p.""Id"" = h.""DatabaseConnectionProfileId""
-	INNER JOIN ""DatabaseConnectionMaster"" m on m.""Id"" = p.""DatabaseConnectionMasterId""
+	LEFT JOIN ""DatabaseConnectionProfile"" p on p.""Id"" = h.""DatabaseConnectionProfileId""
+	LEFT JOIN ""DatabaseConnectionMaster"" m on m.""Id"" = p.""DatabaseConnectionMasterId""
 WHERE UPPER(""Email"") = $1
 ORDER BY ""CreatedAt"" DESC";
 
@@ -237,7 +238,7 @@ ORDER BY p.""Id"", p.""DisplayName"";";
                             CommandTimeoutSeconds = reader.IsDBNull(8) ? 0 : reader.GetInt32(8),
                             OpenAIContext = reader.IsDBNull(9) ? string.Empty : reader.GetString(9),
                             IsSelected = !reader.IsDBNull(10) && reader.GetBoolean(10),
-                            DatabaseConnectionProfileId = reader.IsDBNull(11) ? 0 : reader.GetInt32(11),
+                            DatabaseConnectionProfileId = reader.IsDBNull(0) ? 0 : reader.GetInt32(0),
                             PackageName = reader.IsDBNull(12) ? string.Empty : reader.GetString(12)
                         });
                     }
@@ -361,7 +362,7 @@ ORDER BY m.""ConnectionId"";";
             string decryptedPayload = await DecryptEnvelope(envelope);
 
             string[] split = decryptedPayload
-                .Split("||", 4, StringSplitOptions.RemoveEmptyEntries);
+                .Split("||", 4, StringSplitOptions.None);
 
             string msg = split[0];
             string originalQuestion = split[1] ?? string.Empty;
@@ -672,7 +673,7 @@ WHERE ""Id"" = $3";
             try
             {
                 await command.ExecuteNonQueryAsync();
-                return new ServiceResult<string> { Success = true, Data = "Connection string has been successfully deleted." };
+                return new ServiceResult<string> { Success = true, Data = "Connection string has been successfully saved." };
             }
             catch (Exception ex)
             {
@@ -758,11 +759,10 @@ WHERE ""Id"" = $3";
             command.CommandText = sql;
             command.Parameters.Add(new Npgsql.NpgsqlParameter { Value = Id });
 
-            using var reader = await command.ExecuteReaderAsync();
             try
             {
-                await command.ExecuteNonQueryAsync();
-                return new ServiceResult<string> { Success = true, Data = "Get IsSelected success." };
+                isSelected = Convert.ToString(await command.ExecuteScalarAsync()) ?? string.Empty;
+                return new ServiceResult<string> { Success = true, Data = isSelected };
             }
             catch (Exception ex)
             {
@@ -1104,7 +1104,7 @@ SELECT
 WHERE NOT EXISTS (
     SELECT 1
     FROM public.""AspNetUserHistory""
-    WHERE ""Question"" = $3
+    WHERE ""Question"" = $3 AND ""Email"" = $2
 );";
 
             command.Parameters.Add(new Npgsql.NpgsqlParameter { Value = historyId });
@@ -1126,11 +1126,12 @@ WHERE NOT EXISTS (
 
             command1.CommandText = @"UPDATE public.""AspNetUserHistory""
 SET ""DatabaseConnectionProfileId"" = $1
-WHERE ""Question"" = $2
+WHERE ""Question"" = $2 AND ""Email"" = $3
   AND ""DatabaseConnectionProfileId"" IS NULL;";
 
             command1.Parameters.Add(new Npgsql.NpgsqlParameter { Value = IdOrNull(model.DatabaseConnectionProfileId) });
             command1.Parameters.Add(new Npgsql.NpgsqlParameter { Value = model.Question!.Trim() });
+            command1.Parameters.Add(new Npgsql.NpgsqlParameter { Value = model.Email.Trim() });
 
             await command1.ExecuteNonQueryAsync();
 
@@ -1149,7 +1150,7 @@ SET ""AgentRunId"" = $1,
     ""PrimaryQueryId"" = $4,
     ""AgentTerminationReason"" = $5,
     ""AgentExecutedQueriesJson"" = $6
-WHERE ""Question"" = $7
+WHERE ""Question"" = $7 AND ""Email"" = $8
   AND $1 IS NOT NULL;";
 
                 command2.Parameters.Add(new Npgsql.NpgsqlParameter { Value = model.AgentRunId });
@@ -1159,6 +1160,7 @@ WHERE ""Question"" = $7
                 command2.Parameters.Add(new Npgsql.NpgsqlParameter { Value = (object?)model.AgentTerminationReason?.Trim() ?? DBNull.Value });
                 command2.Parameters.Add(new Npgsql.NpgsqlParameter { Value = (object?)model.AgentExecutedQueriesJson ?? DBNull.Value });
                 command2.Parameters.Add(new Npgsql.NpgsqlParameter { Value = model.Question!.Trim() });
+                command2.Parameters.Add(new Npgsql.NpgsqlParameter { Value = model.Email.Trim() });
 
                 await command2.ExecuteNonQueryAsync();
             }
@@ -1699,7 +1701,7 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
          ORDER BY t1.""TableName""
      ) AS ""Items""
      FROM public.""QueryWorkspaceTables"" t1
-     WHERE t1.""Id"" = p.""Id""
+     WHERE t1.""QueryWorkspaceId"" = p.""Id""
  ) list1 ON TRUE
 
  LEFT JOIN LATERAL (
@@ -1712,7 +1714,7 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
          ORDER BY t2.""TableName"", t2.""ColumnName""
      ) AS ""Items""
      FROM public.""QueryWorkspaceTableColumns"" t2
-     WHERE t2.""Id"" = p.""Id""
+     WHERE t2.""QueryWorkspaceId"" = p.""Id""
  ) list2 ON TRUE
  WHERE p.""Id"" = $1
  ORDER BY p.""DisplayName"";	";
@@ -1785,7 +1787,7 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
 
                     baseConcept = BusinessConceptHelper.CreateBusinessConcept(name, providerName, rows, dbName);
                     var optionalJoinsToTheLeft = rows.Where(r => r.IsSelected).ToList();
-                    string leftId = baseConcept.BusinessConceptId;
+                    string leftId = baseConcept.BusinessConceptId.ToString();
 
                     prompt = BusinessConceptFormatter.ToBusinessConceptPrompt(baseConcept, dbName);
                 }
@@ -1946,7 +1948,11 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
                 await command.Connection.OpenAsync();
 
             var result = await command.ExecuteScalarAsync();
-            var Id = (int)result!;
+            if (result is null)
+            {
+                return new ServiceResult<string> { Success = false, ErrorMessage = "User or connection not found." };
+            }
+            var Id = (int)result;
 
             var value = await CheckAndUpdateRegistration(row.UserId ?? string.Empty, row.DatabaseType);
 
@@ -1977,7 +1983,11 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
             command.CommandText = @"select ""RegistrationNotificationSent"" from public.""AspNetUsers"" where ""Email"" = @UserEmail;";
             command.Parameters.Add(new Npgsql.NpgsqlParameter("@UserEmail", email));
             var checkResult = await command.ExecuteScalarAsync();
-            bool sent = (bool)checkResult!;
+            if (checkResult is null)
+            {
+                return -1;
+            }
+            bool sent = checkResult is true;
 
             if (sent)
             {

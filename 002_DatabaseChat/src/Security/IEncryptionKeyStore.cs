@@ -6,12 +6,12 @@ namespace DatabaseChat.Security
         /// New encryptions use the active key; its KeyId goes with the output so it can be
         /// decrypted later.
         /// </summary>
-        Task<(string KeyId, byte[] KeyBytes)> GetActiveKeyAsync(CancellationToken ct = default);
+        Task<(string KeyId, byte[] Key)> GetActiveKeyAsync(CancellationToken ct = default);
 
         /// <summary>
         /// Looks up an older key by id, so data stays readable after rotation.
         /// </summary>
-        Task<byte[]> GetKeyByIdAsync(string keyId, CancellationToken ct = default);
+        Task<byte[]?> GetKeyByIdAsync(string keyId, CancellationToken ct = default);
 
         /// <summary>
         /// Returns the id of the new active key.

@@ -5,14 +5,15 @@ namespace DatabaseChat.Security;
 public interface IMessageEncryptionService
 {
     /// <summary>
-    /// Connection string, mode and server type go in alongside the plaintext.
+    /// The second text, server type and mode go in alongside the plaintext, as
+    /// plaintext||sessionCode||profileKey||mode; with none of them the plaintext goes alone.
     /// </summary>
     Task<DataContracts.Models.Security.EncryptedMessageEnvelope> EncryptAsync(
-        string plaintext,
-        string connectionString,
-        string mode,
-        string serverType,
-        CancellationToken ct = default);
+        string plainText,
+        string? sessionCode = null,
+        string? mode = null,
+        string? profileKey = null,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Settings take only the plaintext, with no connection context.

@@ -32,6 +32,9 @@ public class TableAndColumnHelper
         _connection = dbContext;
     }
 
+    // For schema reads only; saving tables and columns needs the DbConnection forms.
+    public TableAndColumnHelper() { }
+
     public static DatabaseProviderKind GetProviderKind(string provider)
     {
         return provider switch
@@ -400,8 +403,8 @@ public class TableAndColumnHelper
                 string connectionString = helper.ConnectionString ?? string.Empty;
 
                 // Only relational providers work here, because non-relational aliases have no
-                // DbProviderFactory and throw. The connection is disposed after the table list is
-                // read.
+                // DbProviderFactory and throw. The connection stays open for the column reads of
+                // InsertTablesAndColumns and is disposed after them.
                 helper.DbConnection = await CreateConnection(providerName, AddConnectionTimeout(providerName, connectionString));
                 try
                 {
@@ -414,11 +417,21 @@ public class TableAndColumnHelper
                         add.ConnectionString = connectionString;
                     }
                 }
-                finally
+                catch
                 {
                     helper.DbConnection.Dispose();
+                    throw;
                 }
             }
+        }
+
+        try
+        {
+            await InsertTablesAndColumns(dbConnectionHelpers);
+        }
+        finally
+        {
+            dbConnectionHelpers.ForEach(h => h.DbConnection?.Dispose());
         }
     }
 
@@ -446,7 +459,7 @@ public class TableAndColumnHelper
                     // SaveQueryTable closes the shared connection when it finishes, so every save
                     // reopens it. The finally block below closes it again after each table's
                     // columns.
-                    await SaveQueryTable(helpId, tableId, table);
+                    await SaveQueryTable(helpId, helpers.Id, table);
                     try
                     {
                         columnId = 0;
@@ -479,7 +492,7 @@ public class TableAndColumnHelper
         }
     }
 
-    private async Task SaveQueryTable(int helpersId, int tableId, TableInfo table)
+    private async Task SaveQueryTable(int helpersId, int workspaceId, TableInfo table)
     {
         // ensure connection is open (for each call in loop)
         if (_connection.State != System.Data.ConnectionState.Open)
@@ -517,7 +530,7 @@ WHERE NOT EXISTS
 );";
 
         command.Parameters.Add(new NpgsqlParameter { Value = helpersId });
-        command.Parameters.Add(new NpgsqlParameter { Value = tableId });
+        command.Parameters.Add(new NpgsqlParameter { Value = workspaceId });
         command.Parameters.Add(new NpgsqlParameter { Value = table.SchemaName });
         command.Parameters.Add(new NpgsqlParameter { Value = table.TableName });
         command.Parameters.Add(new NpgsqlParameter { Value = true });
@@ -578,8 +591,8 @@ WHERE NOT EXISTS
         var maxLengh = column.CharacterMaximumLength;
         if (maxLengh == null || string.IsNullOrEmpty(maxLengh))
             maxLengh = "0";
-        command.Parameters.Add(new NpgsqlParameter { Value = helpersId });
         command.Parameters.Add(new NpgsqlParameter { Value = columnId });
+        command.Parameters.Add(new NpgsqlParameter { Value = helpersId });
         command.Parameters.Add(new NpgsqlParameter { Value = table.SchemaName });
         command.Parameters.Add(new NpgsqlParameter { Value = table.TableName });
         command.Parameters.Add(new NpgsqlParameter { Value = column.ColumnName });

@@ -3,7 +3,6 @@ using Microsoft.Data.SqlClient;
 using System.Threading;
 using System.Threading.Tasks;
 using DatabaseChat.DataContracts.Models;
-using DatabaseChat.Shared.Services.Interfaces;
 using System.Collections.Generic;
 using DatabaseChat.Shared.Llm_Vector;
 using System.Linq;

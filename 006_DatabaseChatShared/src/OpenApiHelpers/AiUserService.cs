@@ -384,6 +384,8 @@ namespace DatabaseChat.Shared.OpenApiHelpers
 
                 return new AiCallResult
                 {
+                    Success = true,
+                    Kind = OpenAiCallKind.Text,
                     ResponseId = response.Id,
                     Status = finishReason,
                     OutputText = outputText

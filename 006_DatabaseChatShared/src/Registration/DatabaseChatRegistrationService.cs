@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Threading;
 using DatabaseChat.Shared.Registration;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 namespace DatabaseChat.Shared.Registration;
@@ -30,10 +31,16 @@ public sealed class DatabaseChatRegistrationService : IDatabaseChatRegistrationS
 
     public DatabaseChatRegistrationService(
         HttpClient httpClient,
-        ILogger<DatabaseChatRegistrationService> logger)
+        ILogger<DatabaseChatRegistrationService> logger,
+        IConfiguration? configuration = null)
     {
         _httpClient = httpClient;
         _logger = logger;
+        // "Registration:BaseUrl" replaces the vendor address the registration gives this client.
+        if (configuration?["Registration:BaseUrl"] is { Length: > 0 } baseUrl)
+        {
+            _httpClient.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
+        }
     }
 
     /// <summary>

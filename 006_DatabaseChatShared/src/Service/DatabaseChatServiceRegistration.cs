@@ -1,5 +1,4 @@
 using DatabaseChat.Application.Interfaces;
-using DatabaseChat.Application.Models;
 using DatabaseChat.Application.Services;
 using DatabaseChat.Infrastructure.Data.SqlServer.EfCore.Context;
 using DatabaseChat.Infrastructure.Data.SqlServer.EfCore.Tools;

@@ -12,5 +12,5 @@ public interface IProductFeedService
   /// <summary>
   /// Loads the product feed; the call can be cancelled.
   /// </summary>
-  Task<ProductFeed> GetAsync(CancellationToken cancellationToken = default);
+  Task<ProductFeed?> GetAsync(CancellationToken cancellationToken = default);
 }

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Threading;
 using DatabaseChat.DataContracts.Models;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 namespace DatabaseChat.Shared.Service;
@@ -16,10 +17,16 @@ public sealed class ProductFeedService : IProductFeedService
 
     public ProductFeedService(
         HttpClient httpClient,
-        ILogger<ProductFeedService> logger)
+        ILogger<ProductFeedService> logger,
+        IConfiguration? configuration = null)
     {
         _httpClient = httpClient;
         _logger = logger;
+        // "Registration:BaseUrl" replaces the vendor address the registration gives this client.
+        if (configuration?["Registration:BaseUrl"] is { Length: > 0 } baseUrl)
+        {
+            _httpClient.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
+        }
     }
 
     public async Task<ProductFeed?> GetAsync(CancellationToken cancellationToken = default)

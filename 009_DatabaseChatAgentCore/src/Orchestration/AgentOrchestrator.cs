@@ -46,6 +46,7 @@ public sealed class AgentOrchestrator
             AgentRunId = agentRunId ?? Guid.NewGuid(),
             SessionId = sessionId,
             UserGoal = userGoal,
+            StartTime = DateTimeOffset.UtcNow,
         };
 
         var messages = new List<AgentMessage>
@@ -72,28 +73,36 @@ public sealed class AgentOrchestrator
             AgentModelResponse response;
             try
             {
-                response = await _modelClient.CreateResponseAsync(run.AgentRunId, messages, modelBudget.Token);
+                response = await _modelClient.GetNextResponseAsync(messages, _toolRegistry.Definitions, modelBudget.Token);
             }
             catch (OperationCanceledException) when (stopwatch.Elapsed > _policy.MaxExecutionTime)
             {
-                return await FinishAsync(run, AgentTerminationReason.ExecutionTimeout, cancellationToken);
+                return await FinishAsync(run, AgentTerminationReason.Timeout, cancellationToken);
             }
             catch (OperationCanceledException)
             {
                 return await FinishAsync(run, AgentTerminationReason.Cancelled, cancellationToken);
             }
+            catch (Exception ex)
+            {
+                run.Errors.Add(ex.Message);
+                return await FinishAsync(run, AgentTerminationReason.ModelError, cancellationToken);
+            }
 
             modelCallCount++;
+            run.ModelCallCount = modelCallCount;
             // Missing usage counts as zero. The sum is checked only after a call returns, so
             // budget 1000 with calls of 600 and 500 ends the run at 1100.
-            cumulativeInputTokens += response.Usage?.InputTokens ?? 0;
+            cumulativeInputTokens += response.PromptTokens ?? 0;
+            if (response.PromptTokens is { } prompt) run.TotalPromptTokens = (run.TotalPromptTokens ?? 0) + prompt;
+            if (response.CompletionTokens is { } completion) run.TotalCompletionTokens = (run.TotalCompletionTokens ?? 0) + completion;
             if (_policy.MaxTotalTokens is { } maxTokens && cumulativeInputTokens > maxTokens)
-                return await FinishAsync(run, AgentTerminationReason.TokenBudgetExceeded, cancellationToken);
+                return await FinishAsync(run, AgentTerminationReason.MaxModelCallsReached, cancellationToken);
 
             // Checked before any limit, so a plain-text answer is always accepted.
             if (response.ToolCalls.Count == 0)
             {
-                run.FinalAnswer = response.AssistantText;
+                run.FinalResult = response.AssistantText;
                 return await FinishAsync(run, AgentTerminationReason.Completed, cancellationToken);
             }
 
@@ -106,19 +115,19 @@ public sealed class AgentOrchestrator
                 // the batch unrun. Model calls are counted only here, so after the last allowed
                 // call any tool request ends the run.
                 if (modelCallCount >= _policy.MaxModelCalls)
-                    return await FinishAsync(run, AgentTerminationReason.MaxModelCallsExceeded, cancellationToken);
+                    return await FinishAsync(run, AgentTerminationReason.MaxModelCallsReached, cancellationToken);
 
                 if (stopwatch.Elapsed > _policy.MaxExecutionTime)
-                    return await FinishAsync(run, AgentTerminationReason.ExecutionTimeout, cancellationToken);
+                    return await FinishAsync(run, AgentTerminationReason.Timeout, cancellationToken);
 
                 if (toolCallCount >= _policy.MaxToolCalls)
-                    return await FinishAsync(run, AgentTerminationReason.MaxToolCallsExceeded, cancellationToken);
+                    return await FinishAsync(run, AgentTerminationReason.MaxToolCallsReached, cancellationToken);
 
                 if (run.Steps.Count >= _policy.MaxSteps)
-                    return await FinishAsync(run, AgentTerminationReason.MaxStepsExceeded, cancellationToken);
+                    return await FinishAsync(run, AgentTerminationReason.MaxStepsReached, cancellationToken);
 
                 if (detector.RecordAndCheckExceeded(requested.ToolName, requested.ArgumentsJson))
-                    return await FinishAsync(run, AgentTerminationReason.RepeatedToolCallThreshold, cancellationToken);
+                    return await FinishAsync(run, AgentTerminationReason.LoopDetected, cancellationToken);
 
                 var toolSw = System.Diagnostics.Stopwatch.StartNew();
                 AgentToolExecutionResult toolResult;
@@ -132,24 +141,34 @@ public sealed class AgentOrchestrator
                 {
                     return await FinishAsync(run, AgentTerminationReason.Cancelled, cancellationToken);
                 }
+                catch (Exception ex)
+                {
+                    run.Errors.Add($"{requested.ToolName}: {ex.Message}");
+                    return await FinishAsync(run, AgentTerminationReason.ToolError, cancellationToken);
+                }
                 toolSw.Stop();
                 // Counted only once the tool has returned; a cancelled call does not count.
                 toolCallCount++;
+                run.ToolCallCount = toolCallCount;
+                if (!toolResult.ToolSucceeded)
+                    run.Errors.Add($"{requested.ToolName}: {toolResult.ErrorMessage}");
 
                 var observation = new AgentObservation(
-                    ToolSucceeded: toolResult.ToolSucceeded,
+                    Success: toolResult.ToolSucceeded,
                     Content: toolResult.Content,
                     ErrorCategory: toolResult.ErrorCategory,
                     ErrorMessage: toolResult.ErrorMessage,
-                    DurationMs: (int)toolSw.Elapsed.TotalMilliseconds);
+                    Timestamp: DateTimeOffset.UtcNow,
+                    DurationMs: (int)toolSw.Elapsed.TotalMilliseconds,
+                    ExternalContent: toolResult.ExternalContent);
 
-                // One step per tool call; Index is its position in Steps, starting at 0.
+                // One step per tool call; StepNumber is its position in Steps, starting at 0.
                 run.Steps.Add(new AgentStep
                 {
-                    Index = run.Steps.Count,
-                    Action = requested.CallId,
-                    ToolCalls = [new AgentToolCall(requested.ToolName, requested.ArgumentsJson, observation)],
-                    Observation = observation,
+                    StepNumber = run.Steps.Count,
+                    Timestamp = observation.Timestamp,
+                    ModelResponseText = response.AssistantText,
+                    ToolCalls = { new AgentToolCall(requested.ToolName, requested.ArgumentsJson, observation) },
                 });
 
                 // Failed results go back too, so the model can react to errors.
@@ -161,8 +180,8 @@ public sealed class AgentOrchestrator
                     && _policy.StopAfterSuccessfulTool is { } terminalTools
                     && terminalTools.Contains(requested.ToolName))
                 {
-                    run.FinalAnswer = toolResult.Content;
-                    return await FinishAsync(run, AgentTerminationReason.CompletedEarly, cancellationToken);
+                    run.FinalResult = toolResult.Content;
+                    return await FinishAsync(run, AgentTerminationReason.Completed, cancellationToken);
                 }
             }
         }

@@ -12,5 +12,6 @@ public enum AgentToolErrorCategory
     Timeout,
     Cancelled,
     ResultTooLarge,
-    DependencyFailure
+    DependencyFailure,
+    PolicyViolation
 }

@@ -1,4 +1,3 @@
-using DatabaseChat.Domain.Core.Entities;
 
 namespace DatabaseChat.Infrastructure.Data
 {

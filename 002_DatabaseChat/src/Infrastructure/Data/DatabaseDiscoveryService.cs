@@ -2,7 +2,6 @@ using System.Data;
 using System.Data.Common;
 using System.Text;
 using DatabaseChat.Application.Interfaces;
-using DatabaseChat.Domain.Entities.Modeling;
 using DatabaseChat.Infrastructure.Data.SqlValidation.Shared;
 using IBM.Data.Db2;
 using Microsoft.Data.SqlClient;

@@ -6,7 +6,7 @@ using DatabaseChat.Infrastructure.Data.SqlServer.EfCore.Context;
 namespace DatabaseChat.Infrastructure.Migrations
 {
     [DbContext(typeof(ApplicationDbContext))]
-    [Migration("_20260004_MigrationVersion4")]
+    [Migration("_202600004_MigrationVersion4")]
     public class MigrationVersion4 : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

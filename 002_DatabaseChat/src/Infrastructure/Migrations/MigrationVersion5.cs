@@ -6,7 +6,7 @@ using DatabaseChat.Infrastructure.Data.SqlServer.EfCore.Context;
 namespace DatabaseChat.Infrastructure.Migrations
 {
     [DbContext(typeof(ApplicationDbContext))]
-    [Migration("202600005_MigrationVersion5")]
+    [Migration("_202600005_MigrationVersion5")]
     public class MigrationVersion5 : Migration
     {
         /// <summary>

@@ -1,4 +1,4 @@
-using DatabaseChat.Persistence;
+using DatabaseChat.Infrastructure.Data.SqlServer.EfCore.Context;
 using DatabaseChat.Security;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;

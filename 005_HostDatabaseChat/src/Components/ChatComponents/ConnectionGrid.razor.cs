@@ -44,6 +44,8 @@ namespace Host.DatabaseChat.Components.ChatComponents
         private ConnectionTestResult? _testResult;
         private ConnectionStringWizard? modalWizard;
         private bool isModalVisible;
+        private List<ConnectionLabel> qx => _connectionLabels;
+        private List<ConnectionLabel> qy => _masterConnectionLabels;
 
         private const string NotTestedMarkup =
             "<span class=\"text-secondary\" style=\"cursor:pointer\" title=\"Data Connection is not tested\">\U0001F5C4\uFE0F \u2794 \u26AA Not tested</span>";
@@ -468,7 +470,7 @@ namespace Host.DatabaseChat.Components.ChatComponents
             {
                 await InvokeTestingRow(row);
 
-            }, showLoading: false, saveMsg: true, loadingMessage: $"Testing Connection to '{row.Name}'...please wait!");
+            }, showTimer: false, resetTimer: true, message: $"Testing Connection to '{row.Name}'...please wait!");
         }
 
         private async Task InvokeCopyRow(ConnectionGridRow row)
@@ -492,8 +494,8 @@ namespace Host.DatabaseChat.Components.ChatComponents
                 var plainJson = JsonSerializer.Serialize(row);
 
                 var envelope = await EncryptPlainText(plainJson,
-                    userName: "NaturalLanguage",
-                    provider: "sqlserver");
+                    mode: "NaturalLanguage",
+                    server: "sqlserver");
                 var saveResult = await _databaseChatGateway.SaveConnectionSting(envelope);
 
                 // A failed result, a null payload or a blank payload each return without a
@@ -671,7 +673,7 @@ namespace Host.DatabaseChat.Components.ChatComponents
                 await LoadingService.RunAsync(async () =>
                 {
                     await DeletingConnectionString(itemToDelete);
-                }, showLoading: false, saveMsg: true, loadingMessage: "Deleting connection String...please wait");
+                }, showTimer: false, resetTimer: true, message: "Deleting connection String...please wait");
 
                 // The id is cleared after the delete, so a second click cannot delete the same id
                 // again.

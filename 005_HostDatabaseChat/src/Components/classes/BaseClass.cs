@@ -189,7 +189,7 @@ public class BaseClass: ComponentBase
             // Create a new empty instance if null
             SettingsModel = await GetUserDataFromApiAsync("null") ?? new Settings();
             KeyValuesModel = new KeyValues{License = _theTempLicense, UserId =""};
-            NavManager.NavigateTo("/configuration/setup?initialSetup=true");
+            NavManager.NavigateTo("/configuration/setup/true");
             var data = JsonSerializer.Serialize(SettingsModel);
             await _localStorage.SetLocalAsync("user", data);
         }
@@ -216,7 +216,7 @@ public class BaseClass: ComponentBase
         if (!string.IsNullOrWhiteSpace(SettingsModel.KeyValues))
         {
             // Adapt the KeyValues JSON (V1 flat / V2 per-provider) into the shared model.
-            var settings = global::DatabaseChat.Shared.AiProviderKeyStore.Parse(SettingsModel.KeyValues, _theTempLicense);
+            var settings = global::DatabaseChat.Shared.AiProviderKeyStore.Parse(SettingsModel.KeyValues, _theTempLicense, "OpenAI");
             KeyValuesModel = new KeyValues
             {
                 License = settings.License,
@@ -237,7 +237,7 @@ public class BaseClass: ComponentBase
         
         if (SettingsModel == null || SettingsModel.FirstName == null)
         {
-            NavManager.NavigateTo("/configuration/setup?initialSetup=true");
+            NavManager.NavigateTo("/configuration/setup/true");
         }
         else
         {
@@ -302,6 +302,7 @@ public class BaseClass: ComponentBase
                 || data.Contains(@"""RegistrationNotificationSent"":false"))
             {
                 await ReloadSettings();
+                data = await _localStorage.GetLocalAsync("user");
             }
 
             return data;

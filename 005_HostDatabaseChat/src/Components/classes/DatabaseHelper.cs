@@ -1,4 +1,3 @@
-using Host.DatabaseChat.Classes;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -182,6 +182,7 @@ public class SaveWizard
             // Merged gridrows is either sqlserver and/or oracle
             //
             var mergedRows = RollupMerged.Merge(gridRows);
+            await gateway.AddTableAndColumns(mergedRows);
 
             //
             // Return the saved profile id

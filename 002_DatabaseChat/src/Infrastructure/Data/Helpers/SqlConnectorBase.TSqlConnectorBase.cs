@@ -94,6 +94,48 @@ public partial class SqlConnectorBaseHelper
             return await command.ExecuteScalarAsync(cancellationToken);
         }
 
+        /// <summary>
+        /// Runs the SQL on the connection's own connection string and returns its columns and
+        /// rows; a failure comes back as a result with Success false, never as an exception.
+        /// </summary>
+        public virtual async Task<SqlValidation.Results.QueryResult> ExecuteAsync(
+            string sql,
+            CancellationToken cancellationToken = default)
+        {
+            try
+            {
+                await using var connection = CreateConnection();
+
+                await connection.OpenAsync(cancellationToken);
+
+                await using var command = CreateCommand(connection, sql, null);
+                await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+
+                var result = new SqlValidation.Results.QueryResult();
+                for (var i = 0; i < reader.FieldCount; i++)
+                {
+                    result.Columns.Add(reader.GetName(i));
+                }
+
+                while (await reader.ReadAsync(cancellationToken))
+                {
+                    var row = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+                    for (var i = 0; i < reader.FieldCount; i++)
+                    {
+                        row[reader.GetName(i)] = await reader.IsDBNullAsync(i, cancellationToken) ? null : reader.GetValue(i);
+                    }
+                    result.Rows.Add(row);
+                }
+
+                return result;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"{Name} ExecuteAsync error: {ex.Message}");
+                return new SqlValidation.Results.QueryResult { Success = false, ErrorMessage = ex.Message };
+            }
+        }
+
         protected virtual TConnection CreateConnection()
         {
             var connection = new TConnection();

@@ -1,14 +1,7 @@
-using DatabaseChat.Application.EF;
 using DatabaseChat.DataContracts.Models;
-using DatabaseChat.Infrastructure.Cryptography;
-using DatabaseChat.Infrastructure.Static;
 using DatabaseChat.Shared;
 using DatabaseChat.Shared.Llm_Vector;
-using DatabaseChat.Shared.Dialogs;
-using DatabaseChat.Shared.Dtos;
 using DatabaseChat.Shared.Model;
-using DatabaseChat.Shared.Sql;
-using DatabaseChat.WebFramework.Pages;
 using Host.DatabaseChat.Components.classes;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.QuickGrid;

@@ -5,7 +5,7 @@ namespace DatabaseChat.Infrastructure.Data.SqlValidation.Query
     /// </summary>
     public interface ISqlValidationService
     {
-        (bool valid, string error) ValidateSelectOnly(string sql);
+        (bool IsValid, string? Error) ValidateSelectOnly(string sql);
         SqlValidationResult ValidateAgainstPolicy(string sql, SqlValidationPolicy policy);
     }
 }

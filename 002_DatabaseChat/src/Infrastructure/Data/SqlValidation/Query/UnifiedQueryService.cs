@@ -1,3 +1,4 @@
+using DatabaseChat.Infrastructure.Data.SqlValidation.Services;
 using DatabaseChat.Infrastructure.Data.SqlValidation.Shared;
 
 namespace DatabaseChat.Infrastructure.Data.SqlValidation.Query;

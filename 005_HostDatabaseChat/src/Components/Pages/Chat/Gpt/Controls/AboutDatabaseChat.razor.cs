@@ -62,8 +62,6 @@ public partial class AboutDatabaseChat : BaseClass, IDisposable
 
 
 			osDescription = RuntimeInformation.OSDescription;
-			// The table's "OS Description" row shows this value, e.g. "X64-based PC", not the OS
-			// description string.
 			processArchitecture =  RuntimeInformation.ProcessArchitecture.ToString() + "-based PC";
 			Console.WriteLine("OS Description: " + osDescription);
 			Console.WriteLine("Process Architecture: " + RuntimeInformation.ProcessArchitecture.ToString());

@@ -79,6 +79,8 @@ public class Configuration:BaseClass, IDisposable
     private string errorMessage = string.Empty;
     private string licenceKeyText = "";
     private ConnectionStringWizard modalWizard;
+    private List<ConnectionLabel> ConnectionLabels => _connectionLabels;
+    private List<ConnectionLabel> ConnectionLabelsMaster => _masterConnectionLabels;
 
     [Inject]
     private LoadingService LoadingService { get; set; }
@@ -522,8 +524,8 @@ public class Configuration:BaseClass, IDisposable
         form.AddMarkupContent(218, "        &nbsp;&nbsp;\r\n        ");
         form.OpenElement(219, "button");
         form.AddAttribute(220, "class", "btn btn-info");
-        form.AddAttribute(221, "data-bs-dismiss", "offtype=");
-        form.AddAttribute(222, "submit\"");
+        form.AddAttribute(221, "data-bs-dismiss", "off");
+        form.AddAttribute(222, "type", "submit");
         form.AddAttribute(223, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => actionType = FormAction.Delete));
         form.AddAttribute(224, "disabled", _isTesting);
         form.AddAttribute(225, ScopeAttribute);
@@ -636,9 +638,7 @@ public class Configuration:BaseClass, IDisposable
                 var theStatusMessage =
                     await TestConnection(connection.Id, connection.ConnectionString, connection.DatabaseType ?? "sqlserver");
 
-                // The failure check is a case-sensitive substring match. A message reporting
-                // "Error" with a capital letter counts as success.
-                if (theStatusMessage.Message.Contains("error"))
+                if (!theStatusMessage.Success)
                 {
                     errorMessage = theStatusMessage.Message;
                     connectionTestStatus = ConnectionTestStatus.Failure;
@@ -681,12 +681,12 @@ public class Configuration:BaseClass, IDisposable
 
     private async Task SetupConfiguration()
     {
-        // Runs the load behind the wait indicator without a blocking overlay. The message tells
-        // the user that connection tests may make this slow.
+        // Runs the load behind the loader with its elapsed timer. The message tells the user that
+        // connection tests may make this slow.
         await LoadingService.RunAsync(async () =>
         {
             await SettingUpConfiguration();
-        }, useOverlay: false, showWaitIndicator: true,
+        }, showTimer: true,
             message: "Preparing DatabaseChat...Loading settings and testing database connections." +
                      "This may take a few moments, depending on database connectivity");
     }
@@ -847,7 +847,7 @@ public class Configuration:BaseClass, IDisposable
         await LoadingService.RunAsync(async () =>
         {
             await ClearingAllHistory();
-        }, useOverlay: false, showWaitIndicator: true,
+        }, showTimer: true,
             message: "Deleting all history...please wait!");
     }
 

@@ -1,0 +1,5 @@
+namespace DatabaseChat.DataContracts.Models;
+
+public class ChatSession
+{
+}

@@ -1,0 +1,10 @@
+namespace DatabaseChat.DataContracts.Models;
+
+public enum ColumnSemanticType
+{
+    None,
+    All,
+    Date,
+    String,
+    Other
+}

@@ -1,0 +1,8 @@
+namespace DatabaseChat.DataContracts.Models;
+
+public class FeedbackRequest
+{
+    public string? Type { get; set; }
+    public string? Email { get; set; }
+    public string? Message { get; set; }
+}

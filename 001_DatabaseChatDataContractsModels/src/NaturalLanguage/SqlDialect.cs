@@ -1,0 +1,9 @@
+namespace DatabaseChat.DataContracts.Models.NaturalLanguage;
+
+public enum SqlDialect
+{
+    SqlServer,
+    Oracle,
+    Postgresql,
+    MySql
+}

@@ -1,0 +1,6 @@
+namespace DatabaseChat.DataContracts.Models.NaturalLanguage;
+
+public sealed record TableSynonym(
+    string TableName,
+    string Term,
+    SynonymSource Source);

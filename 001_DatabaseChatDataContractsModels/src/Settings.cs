@@ -1,0 +1,18 @@
+namespace DatabaseChat.DataContracts.Models;
+
+/// <summary>
+/// The user's settings as the host keeps them (local storage "user") and SaveUserData reads them.
+/// KeyValues holds the AI provider JSON that AiProviderKeyStore reads.
+/// </summary>
+public class Settings
+{
+    public string Email { get; set; } = string.Empty;
+    public string? FirstName { get; set; }
+    public string? PhoneNumber { get; set; }
+    public string? ConnectionString { get; set; }
+    public string? Alias { get; set; }
+    public string? KeyValues { get; set; }
+    public int DatabaseConnectionProfileId { get; set; }
+    public bool RegistrationNotificationSent { get; set; }
+    public DateTimeOffset? RegistrationNotificationSentUtc { get; set; }
+}

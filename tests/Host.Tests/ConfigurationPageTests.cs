@@ -1,0 +1,107 @@
+using Bunit;
+using DatabaseChat.DataContracts.Models;
+using DatabaseChat.DataContracts.Models.Security;
+using DatabaseChat.Security;
+using Host.DatabaseChat.Components.ChatComponents;
+using Host.DatabaseChat.Components.Pages.Chat.Gpt.Controls;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using System.Text.Json;
+
+namespace Host.Tests;
+
+public class ConfigurationPageTests(HostFixture host) : HostPageTest(host), IClassFixture<HostFixture>
+{
+    private const string Email = "ann@example.com";
+
+    private IRenderedComponent<Configuration> RenderLoaded()
+    {
+        var page = Ctx.Render<Configuration>();
+        page.WaitForAssertion(() => Assert.DoesNotContain("Retrieving Data", page.Markup));
+        return page;
+    }
+
+    private static void Press(IRenderedComponent<Configuration> page, string text) =>
+        page.FindAll("button").First(b => b.TextContent.Contains(text)).Click();
+
+    [Fact]
+    public async Task SaveYourChanges_StoresTheUserInTheBrowserAndTheDatabase()
+    {
+        StoreUserInBrowser(new Settings { Email = Email, FirstName = "Ann", RegistrationNotificationSent = true });
+        var page = RenderLoaded();
+
+        page.Find("input[placeholder='your first name for personalize chatting.']").Change("Annie");
+        Press(page, "Save your changes");
+
+        page.WaitForAssertion(() => Assert.Contains("Your settings changes have been saved!", page.Markup));
+        var saved = await ReadAsync<AspNetUserLookupDto>(Gateway.GetUserData(Email));
+        Assert.Equal("Annie", saved!.UserName);
+        Assert.Contains("\"Annie\"", Get<Host.DatabaseChat.Components.Services.DataProtectionService>().Decrypt(Browser.Local["user"]));
+    }
+
+    [Fact]
+    public async Task WizardSave_StoresTheProfileAndTheGridShowsIt()
+    {
+        await SaveUserAsync(new Settings { Email = Email, FirstName = "Ann", RegistrationNotificationSent = true });
+        var page = RenderLoaded();
+
+        Press(page, "Add new Connection Profile");
+        page.Find("#wizard-alias").Change("Sales");
+        var postgres = page.FindAll("#wizard-type option").First(o => o.TextContent.Contains("PostgreSQL")).GetAttribute("value");
+        page.Find("#wizard-type").Change(postgres);
+        page.Find("#wizard-connection").Change(host.ConnectionString);
+        page.FindAll(".dc-modal-footer button").First(b => b.TextContent == "Save").Click();
+
+        page.WaitForAssertion(() => Assert.NotNull(page.FindAll(".connection-grid-container input").FirstOrDefault(i => i.GetAttribute("value") == "Sales")));
+        var labels = await ReadAsync<List<ConnectionLabel>>(Gateway.GetConnectionLabel());
+        Assert.Contains(labels!, l => l.Alias == "Sales" && l.ConnectionString == host.ConnectionString);
+    }
+
+    [Fact]
+    public async Task GridDelete_AsksToConfirmThenRemovesTheProfile()
+    {
+        await SaveUserAsync(new Settings { Email = Email, FirstName = "Ann", RegistrationNotificationSent = true });
+        var master = (await ReadAsync<List<ConnectionLabel>>(Gateway.GetConnectionLabelMaster()))!.First(m => m.DatabaseType == "postgresql");
+        await new Host.DatabaseChat.Components.classes.SaveWizard(new Settings { Email = Email }, new ConnectionWizardModel(), [master], Gateway,
+            Get<IMessageEncryptionService>(), false, Get<global::DatabaseChat.Shared.Registration.IDatabaseChatRegistrationService>())
+            .HandleSave($"{host.ConnectionString}||{master.Id}||{master.ConnectionId}||{master.ConnectionId}||Old||postgresql||False");
+        var page = RenderLoaded();
+
+        page.Find("button.bi-trash").Click();
+        Assert.Contains("Are you sure you want to delete this item?", page.Markup);
+        page.FindAll(".modal-footer button").First(b => b.TextContent == "Delete").Click();
+
+        page.WaitForAssertion(() => Assert.Contains("Your selected connection has been deleted", page.Markup));
+        var labels = await ReadAsync<List<ConnectionLabel>>(Gateway.GetConnectionLabel());
+        Assert.DoesNotContain(labels ?? [], l => l.Alias == "Old");
+    }
+
+    [Fact]
+    public async Task ClearAllHistory_DeletesTheUsersHistory()
+    {
+        await SaveUserAsync(new Settings { Email = Email, FirstName = "Ann", RegistrationNotificationSent = true });
+        var encryption = Get<IMessageEncryptionService>();
+        var history = await encryption.EncryptAsync(JsonSerializer.Serialize(new AspNetUserHistoryDto { Email = Email, Question = "How many invoices?", Mode = "Chat" }), string.Empty, "Chat", "sqlserver");
+        await Gateway.SaveUserHistory(new EncryptedMessageEnvelope(history.KeyId, history.NonceBase64, history.TagBase64, history.CiphertextBase64));
+        var page = RenderLoaded();
+
+        Press(page, "Clear All History");
+
+        page.WaitForAssertion(() => Assert.Contains("Your History has been cleared!", page.Markup));
+        Assert.Empty((await ReadAsync<List<AspNetUserHistoryDto>>(Gateway.GetUserHistory(Email)))!);
+    }
+}
+
+public class NewVisitorTests(EmptyHostFixture host) : HostPageTest(host), IClassFixture<EmptyHostFixture>
+{
+    [Fact]
+    public void NewVisitor_IsSentToTheSetupPageWithItsWelcome()
+    {
+        var page = Ctx.Render<Configuration>();
+
+        var navigation = Ctx.Services.GetRequiredService<NavigationManager>();
+        page.WaitForAssertion(() => Assert.EndsWith("/configuration/setup/true", navigation.Uri));
+        var setup = Ctx.Render<Configuration>(p => p.Add(c => c.initialSetup, true));
+        Assert.Contains("Welcome to Database Chat Assistant!", setup.Markup);
+    }
+}
