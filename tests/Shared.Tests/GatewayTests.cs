@@ -2,45 +2,38 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using DatabaseChat.DataContracts.Models;
-using DatabaseChat.Domain.DataContracts;
-using DatabaseChat.Infrastructure.Startup;
 using DatabaseChat.Security;
 using DatabaseChat.Shared;
-using DatabaseChat.Shared.Service;
-using Microsoft.Extensions.Caching.Memory;
+using DatabaseChat.Shared.OpenApiHelpers;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 
 namespace Shared.Tests;
 
-/// <summary>A fresh PostgreSQL database, migrated and keyed, behind the host's registrations.</summary>
+/// <summary>The web host's own container (Program.Main: DI, migrations, key seeding) on a new PostgreSQL database.</summary>
 public sealed class GatewayDb : IAsyncLifetime
 {
     static readonly string Server = Environment.GetEnvironmentVariable("DATABASECHAT_TEST_PG")
         ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres";
     readonly string _name = "shared_tests_" + Guid.NewGuid().ToString("N");
-    public ServiceProvider Services = null!;
+    WebApplicationFactory<Program> _factory = null!;
+    public IServiceProvider Services => _factory.Services;
     public string ConnectionString = null!;
 
-    public async Task InitializeAsync()
+    public Task InitializeAsync()
     {
         ConnectionString = new NpgsqlConnectionStringBuilder(Server) { Database = _name }.ConnectionString;
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddMemoryCache();
-        services.AddSingleton(new DatabaseChatConfiguration());
-        services.AddDatabaseChatServices(ConnectionString);
-        // As 005 Program.cs wires the key store and the gateway.
-        services.AddScoped<IEncryptionKeyStore>(sp => new MemoryCachedEncryptionKeyStore(
-            sp.GetRequiredService<EfEncryptionKeyStore>(), sp.GetRequiredService<IMemoryCache>()));
-        services.AddScoped<IDatabaseChatGateway, StandaloneDatabaseChatGateway>();
-        Services = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true });
-        await Services.EnsureEncryptionKeyAsync();
+        Environment.SetEnvironmentVariable("ServerInfo__DefaultConnection", ConnectionString);
+        Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_HOST_DATABASECHAT", AppContext.BaseDirectory);
+        _factory = new WebApplicationFactory<Program>();
+        _ = _factory.Services;
+        return Task.CompletedTask;
     }
 
     public async Task DisposeAsync()
     {
-        await Services.DisposeAsync();
+        await _factory.DisposeAsync();
         NpgsqlConnection.ClearAllPools();
         await using var connection = new NpgsqlConnection(Server);
         await connection.OpenAsync();
@@ -50,6 +43,26 @@ public sealed class GatewayDb : IAsyncLifetime
 
 public class GatewayTests(GatewayDb db) : IClassFixture<GatewayDb>
 {
+    /// <summary>Answers one request on a loopback port with the given JSON and hands back the request body.</summary>
+    internal static (string Url, Task<string> Received) Serve(string reply)
+    {
+        var port = Random.Shared.Next(20000, 60000);
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var received = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+            context.Response.ContentType = "application/json";
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply));
+            context.Response.Close();
+            listener.Close();
+            return body;
+        });
+        return ($"http://127.0.0.1:{port}", received);
+    }
+
     async Task<T> Call<T>(Func<IDatabaseChatGateway, IMessageEncryptionService, Task<T>> call)
     {
         await using var scope = db.Services.CreateAsyncScope();
@@ -108,23 +121,11 @@ public class GatewayTests(GatewayDb db) : IClassFixture<GatewayDb>
     [Fact]
     public async Task GetQuestionData_asks_the_users_Ollama_provider_and_returns_its_answer()
     {
-        using var listener = new HttpListener();
-        var port = Random.Shared.Next(20000, 60000);
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        string? received = null;
-        _ = Task.Run(async () =>
-        {
-            var context = await listener.GetContextAsync();
-            received = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-            var body = Encoding.UTF8.GetBytes("""{"message":{"role":"assistant","content":"SELECT 42"},"done":true}""");
-            await context.Response.OutputStream.WriteAsync(body);
-            context.Response.Close();
-        });
+        var (url, received) = Serve("""{"message":{"role":"assistant","content":"SELECT 42"},"done":true}""");
         var keyValues = JsonSerializer.Serialize(new
         {
             License = "lic", ActiveProvider = "Ollama",
-            Credentials = new Dictionary<string, object> { ["Ollama"] = new { ApiKey = "", Model = "m1", BaseUrl = $"http://127.0.0.1:{port}" } }
+            Credentials = new Dictionary<string, object> { ["Ollama"] = new { ApiKey = "", Model = "m1", BaseUrl = url } }
         });
         await SaveUser("olla@example.com", keyValues);
 
@@ -133,8 +134,8 @@ public class GatewayTests(GatewayDb db) : IClassFixture<GatewayDb>
 
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal("SELECT 42", await Decrypt(result.Data!));
-        Assert.Contains("how many rows?", received);
-        Assert.Contains("\"m1\"", received);
+        Assert.Contains("how many rows?", await received);
+        Assert.Contains("\"m1\"", await received);
     }
 
     [Fact]
@@ -225,5 +226,18 @@ public class GatewayTests(GatewayDb db) : IClassFixture<GatewayDb>
         Assert.True(set.Success);
         Assert.Equal(false, await Scalar(@"SELECT ""IsSelected"" FROM ""DatabaseConnectionProfile"" WHERE ""Id"" = $1", id));
         Assert.True(get.Success, get.Data);
+    }
+}
+
+public class OpenAiUserServiceTests
+{
+    [Fact]
+    public async Task A_completed_OpenAI_compatible_answer_is_returned_as_text()
+    {
+        var (url, _) = GatewayTests.Serve("""{"id":"c1","object":"chat.completion","created":1,"model":"m1","choices":[{"index":0,"message":{"role":"assistant","content":"SELECT 7"},"finish_reason":"stop"}]}""");
+
+        var answer = await new OpenAiUserService("sk-test", "m1", new Uri(url)).AskAsync("total?");
+
+        Assert.Equal("SELECT 7", answer);
     }
 }

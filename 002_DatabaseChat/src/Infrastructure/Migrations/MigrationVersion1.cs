@@ -90,8 +90,8 @@ namespace DatabaseChat.Infrastructure.Migrations
     CONSTRAINT ""UQ_DatabaseConnectionProfile_User_Connection_Alias"" UNIQUE (""UserId"", ""ConnectionId"", ""Alias"")
 );");
 
-            // Table ids are numbered by the writer (MAX(""Id"") + 1); column rows carry the
-            // profile id in ""Id"", so that one is not unique.
+            // Table ids are numbered by the writer (MAX(""Id"") + 1); a column row's ""Id"" is the
+            // column's number within its table, so that one is not unique.
             migrationBuilder.Sql(@"CREATE TABLE IF NOT EXISTS public.""QueryWorkspaceTables"" (
     ""Id"" integer NOT NULL,
     ""QueryWorkspaceId"" integer NOT NULL,

@@ -32,6 +32,7 @@ public class Db2ConnectorHelper
 
     public Task<QueryResult> ExecuteAsync(string sql, CancellationToken ct = default) =>
         new Db2Connector(Options.Create(new ConnectorsOptions.Db2ConnectorOptions()), _databaseConnectionType).ExecuteAsync(sql, ct);
+
     /// <summary>
     /// All SQL behaviour comes from SqlConnectorBase; this type only supplies the name and the Db2
     /// driver types.
