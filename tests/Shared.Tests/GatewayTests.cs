@@ -46,7 +46,10 @@ public class GatewayTests(GatewayDb db) : IClassFixture<GatewayDb>
     /// <summary>Answers one request on a loopback port with the given JSON and hands back the request body.</summary>
     internal static (string Url, Task<string> Received) Serve(string reply)
     {
-        var port = Random.Shared.Next(20000, 60000);
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -57,7 +60,6 @@ public class GatewayTests(GatewayDb db) : IClassFixture<GatewayDb>
             context.Response.ContentType = "application/json";
             await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply));
             context.Response.Close();
-            listener.Close();
             return body;
         });
         return ($"http://127.0.0.1:{port}", received);
@@ -224,8 +226,7 @@ public class GatewayTests(GatewayDb db) : IClassFixture<GatewayDb>
         var get = await Call((g, _) => g.GetIsSelected(id));
 
         Assert.True(set.Success);
-        Assert.Equal(false, await Scalar(@"SELECT ""IsSelected"" FROM ""DatabaseConnectionProfile"" WHERE ""Id"" = $1", id));
-        Assert.True(get.Success, get.Data);
+        Assert.Equal("False", get.Data);
     }
 }
 

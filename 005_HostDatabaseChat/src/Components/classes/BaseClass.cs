@@ -302,7 +302,7 @@ public class BaseClass: ComponentBase
                 || data.Contains(@"""RegistrationNotificationSent"":false"))
             {
                 await ReloadSettings();
-                data = await _localStorage.GetLocalAsync("user");
+                data = JsonSerializer.Serialize(SettingsModel);
             }
 
             return data;

@@ -17,7 +17,7 @@ namespace DatabaseChat.Infrastructure.Data.SqlValidation.Query
             if (sql.Contains(";"))
                 return (false, "Only a single statement is allowed.");
 
-            var parser = new TSql160Parser(false);
+            var parser = new TSql160Parser(true);
 
             using var reader = new StringReader(sql);
             var fragment = parser.Parse(reader, out var errors);

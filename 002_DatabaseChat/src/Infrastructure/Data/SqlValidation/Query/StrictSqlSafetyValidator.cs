@@ -25,7 +25,7 @@ namespace DatabaseChat.Infrastructure.Data.SqlValidation.Query
             if (sql.Contains(";"))
                 result.Add("Semicolons are not allowed.");
 
-            var parser = new TSql160Parser(false);
+            var parser = new TSql160Parser(true);
 
             using var reader = new StringReader(sql);
             var fragment = parser.Parse(reader, out var parseErrors);
