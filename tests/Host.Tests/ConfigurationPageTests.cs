@@ -2,7 +2,7 @@ using Bunit;
 using DatabaseChat.DataContracts.Models;
 using DatabaseChat.DataContracts.Models.Security;
 using DatabaseChat.Security;
-using Host.DatabaseChat.Components.ChatComponents;
+using Host.DatabaseChat.Components.classes;
 using Host.DatabaseChat.Components.Pages.Chat.Gpt.Controls;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,12 +17,15 @@ public class ConfigurationPageTests(HostFixture host) : HostPageTest(host), ICla
     private IRenderedComponent<Configuration> RenderLoaded()
     {
         var page = Ctx.Render<Configuration>();
-        page.WaitForAssertion(() => Assert.DoesNotContain("Retrieving Data", page.Markup));
+        page.WaitForAssertion(() => Assert.False(page.Markup.Contains("Retrieving Data") || Get<LoadingService>().IsLoading));
         return page;
     }
 
-    private static void Press(IRenderedComponent<Configuration> page, string text) =>
-        page.FindAll("button").First(b => b.TextContent.Contains(text)).Click();
+    private static Task Press(IRenderedComponent<Configuration> page, string text, string selector = "button") =>
+        page.InvokeAsync(() => page.FindAll(selector).First(b => b.TextContent.Contains(text)).Click());
+
+    private static Task Type(IRenderedComponent<Configuration> page, string selector, string? value) =>
+        page.InvokeAsync(() => page.Find(selector).Change(value));
 
     [Fact]
     public async Task SaveYourChanges_StoresTheUserInTheBrowserAndTheDatabase()
@@ -30,8 +33,8 @@ public class ConfigurationPageTests(HostFixture host) : HostPageTest(host), ICla
         StoreUserInBrowser(new Settings { Email = Email, FirstName = "Ann", RegistrationNotificationSent = true });
         var page = RenderLoaded();
 
-        page.Find("input[placeholder='your first name for personalize chatting.']").Change("Annie");
-        Press(page, "Save your changes");
+        await Type(page, "input[placeholder='your first name for personalize chatting.']", "Annie");
+        await Press(page, "Save your changes");
 
         page.WaitForAssertion(() => Assert.Contains("Your settings changes have been saved!", page.Markup));
         var saved = await ReadAsync<AspNetUserLookupDto>(Gateway.GetUserData(Email));
@@ -45,12 +48,12 @@ public class ConfigurationPageTests(HostFixture host) : HostPageTest(host), ICla
         await SaveUserAsync(new Settings { Email = Email, FirstName = "Ann", RegistrationNotificationSent = true });
         var page = RenderLoaded();
 
-        Press(page, "Add new Connection Profile");
-        page.Find("#wizard-alias").Change("Sales");
+        await Press(page, "Add new Connection Profile");
+        await Type(page, "#wizard-alias", "Sales");
         var postgres = page.FindAll("#wizard-type option").First(o => o.TextContent.Contains("PostgreSQL")).GetAttribute("value");
-        page.Find("#wizard-type").Change(postgres);
-        page.Find("#wizard-connection").Change(host.ConnectionString);
-        page.FindAll(".dc-modal-footer button").First(b => b.TextContent == "Save").Click();
+        await Type(page, "#wizard-type", postgres);
+        await Type(page, "#wizard-connection", host.ConnectionString);
+        await Press(page, "Save", ".dc-modal-footer button");
 
         page.WaitForAssertion(() => Assert.NotNull(page.FindAll(".connection-grid-container input").FirstOrDefault(i => i.GetAttribute("value") == "Sales")));
         var labels = await ReadAsync<List<ConnectionLabel>>(Gateway.GetConnectionLabel());
@@ -67,9 +70,9 @@ public class ConfigurationPageTests(HostFixture host) : HostPageTest(host), ICla
             .HandleSave($"{host.ConnectionString}||{master.Id}||{master.ConnectionId}||{master.ConnectionId}||Old||postgresql||False");
         var page = RenderLoaded();
 
-        page.Find("button.bi-trash").Click();
+        await Press(page, "", "button.bi-trash");
         Assert.Contains("Are you sure you want to delete this item?", page.Markup);
-        page.FindAll(".modal-footer button").First(b => b.TextContent == "Delete").Click();
+        await Press(page, "Delete", ".modal-footer button");
 
         page.WaitForAssertion(() => Assert.Contains("Your selected connection has been deleted", page.Markup));
         var labels = await ReadAsync<List<ConnectionLabel>>(Gateway.GetConnectionLabel());
@@ -81,11 +84,11 @@ public class ConfigurationPageTests(HostFixture host) : HostPageTest(host), ICla
     {
         await SaveUserAsync(new Settings { Email = Email, FirstName = "Ann", RegistrationNotificationSent = true });
         var encryption = Get<IMessageEncryptionService>();
-        var history = await encryption.EncryptAsync(JsonSerializer.Serialize(new AspNetUserHistoryDto { Email = Email, Question = "How many invoices?", Mode = "Chat" }), string.Empty, "Chat", "sqlserver");
+        var history = await encryption.EncryptAsync(JsonSerializer.Serialize(new AspNetUserHistoryDto { Email = Email, Question = "How many invoices?", AIResult = "42", Mode = "Chat" }), string.Empty, "Chat", "sqlserver");
         await Gateway.SaveUserHistory(new EncryptedMessageEnvelope(history.KeyId, history.NonceBase64, history.TagBase64, history.CiphertextBase64));
         var page = RenderLoaded();
 
-        Press(page, "Clear All History");
+        await Press(page, "Clear All History");
 
         page.WaitForAssertion(() => Assert.Contains("Your History has been cleared!", page.Markup));
         Assert.Empty((await ReadAsync<List<AspNetUserHistoryDto>>(Gateway.GetUserHistory(Email)))!);
@@ -95,12 +98,13 @@ public class ConfigurationPageTests(HostFixture host) : HostPageTest(host), ICla
 public class NewVisitorTests(EmptyHostFixture host) : HostPageTest(host), IClassFixture<EmptyHostFixture>
 {
     [Fact]
-    public void NewVisitor_IsSentToTheSetupPageWithItsWelcome()
+    public async Task NewVisitor_IsSentToTheSetupPageWithItsWelcome()
     {
-        var page = Ctx.Render<Configuration>();
+        Ctx.Render<Configuration>();
 
         var navigation = Ctx.Services.GetRequiredService<NavigationManager>();
-        page.WaitForAssertion(() => Assert.EndsWith("/configuration/setup/true", navigation.Uri));
+        for (var i = 0; i < 300 && !navigation.Uri.EndsWith("/setup/true"); i++) await Task.Delay(100);
+        Assert.EndsWith("/configuration/setup/true", navigation.Uri);
         var setup = Ctx.Render<Configuration>(p => p.Add(c => c.initialSetup, true));
         Assert.Contains("Welcome to Database Chat Assistant!", setup.Markup);
     }

@@ -62,7 +62,15 @@ public sealed class BrowserStorage : IJSRuntime
         var key = args?.FirstOrDefault()?.ToString() ?? string.Empty;
         if (identifier == "LocalStorage.local.set") Local[key] = (string)args![1]!;
         if (identifier == "LocalStorage.local.delete") Local.Remove(key);
-        object? result = identifier == "LocalStorage.local.get" && Local.TryGetValue(key, out var value) ? value : null;
+        object? result = identifier == "LocalStorage.local.get" && Local.TryGetValue(key, out var value) ? value
+            : typeof(TValue) == typeof(IJSObjectReference) ? new Module() : null;
         return new ValueTask<TValue>((TValue)result!);
+    }
+
+    private sealed class Module : IJSObjectReference
+    {
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) => default;
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) => default;
+        public ValueTask DisposeAsync() => default;
     }
 }

@@ -4,6 +4,7 @@ using DatabaseChat.DataContracts.Models;
 using DatabaseChat.DataContracts.Models.Security;
 using DatabaseChat.Security;
 using DatabaseChat.Shared;
+using DatabaseChat.Shared.Model;
 using Host.DatabaseChat.Components.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
@@ -24,6 +25,8 @@ public abstract class HostPageTest : IDisposable
     {
         _scope = host.Factory.Services.CreateScope();
         Ctx.Services.AddSingleton<IJSRuntime>(Browser);
+        Ctx.Services.AddSingleton(Get<DataProtectionService>());
+        Ctx.Services.AddScoped<LocalStorageService>();
         Ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
         BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(30);
     }

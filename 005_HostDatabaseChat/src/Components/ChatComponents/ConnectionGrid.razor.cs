@@ -470,7 +470,7 @@ namespace Host.DatabaseChat.Components.ChatComponents
             {
                 await InvokeTestingRow(row);
 
-            }, showTimer: false, resetTimer: true, message: $"Testing Connection to '{row.Name}'...please wait!");
+            }, message: $"Testing Connection to '{row.Name}'...please wait!");
         }
 
         private async Task InvokeCopyRow(ConnectionGridRow row)
@@ -673,7 +673,7 @@ namespace Host.DatabaseChat.Components.ChatComponents
                 await LoadingService.RunAsync(async () =>
                 {
                     await DeletingConnectionString(itemToDelete);
-                }, showTimer: false, resetTimer: true, message: "Deleting connection String...please wait");
+                }, message: "Deleting connection String...please wait");
 
                 // The id is cleared after the delete, so a second click cannot delete the same id
                 // again.

@@ -681,12 +681,12 @@ public class Configuration:BaseClass, IDisposable
 
     private async Task SetupConfiguration()
     {
-        // Runs the load behind the loader with its elapsed timer. The message tells the user that
-        // connection tests may make this slow.
+        // Runs the load behind the loader. The message tells the user that connection tests may
+        // make this slow.
         await LoadingService.RunAsync(async () =>
         {
             await SettingUpConfiguration();
-        }, showTimer: true,
+        },
             message: "Preparing DatabaseChat...Loading settings and testing database connections." +
                      "This may take a few moments, depending on database connectivity");
     }
@@ -847,7 +847,7 @@ public class Configuration:BaseClass, IDisposable
         await LoadingService.RunAsync(async () =>
         {
             await ClearingAllHistory();
-        }, showTimer: true,
+        },
             message: "Deleting all history...please wait!");
     }
 
