@@ -5,43 +5,14 @@ using DatabaseChat.DataContracts.Models;
 using DatabaseChat.Security;
 using DatabaseChat.Shared;
 using DatabaseChat.Shared.OpenApiHelpers;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 
+using Host.Tests;
+
 namespace Shared.Tests;
 
-/// <summary>The web host's own container (Program.Main: DI, migrations, key seeding) on a new PostgreSQL database.</summary>
-public sealed class GatewayDb : IAsyncLifetime
-{
-    static readonly string Server = Environment.GetEnvironmentVariable("DATABASECHAT_TEST_PG")
-        ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres";
-    readonly string _name = "shared_tests_" + Guid.NewGuid().ToString("N");
-    WebApplicationFactory<Program> _factory = null!;
-    public IServiceProvider Services => _factory.Services;
-    public string ConnectionString = null!;
-
-    public Task InitializeAsync()
-    {
-        ConnectionString = new NpgsqlConnectionStringBuilder(Server) { Database = _name }.ConnectionString;
-        Environment.SetEnvironmentVariable("ServerInfo__DefaultConnection", ConnectionString);
-        Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_HOST_DATABASECHAT", AppContext.BaseDirectory);
-        _factory = new WebApplicationFactory<Program>();
-        _ = _factory.Services;
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _factory.DisposeAsync();
-        NpgsqlConnection.ClearAllPools();
-        await using var connection = new NpgsqlConnection(Server);
-        await connection.OpenAsync();
-        await new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{_name}\" WITH (FORCE)", connection).ExecuteNonQueryAsync();
-    }
-}
-
-public class GatewayTests(GatewayDb db) : IClassFixture<GatewayDb>
+public class GatewayTests(HostFixture db) : IClassFixture<HostFixture>
 {
     /// <summary>Answers one request on a loopback port with the given JSON and hands back the request body.</summary>
     internal static (string Url, Task<string> Received) Serve(string reply)
@@ -67,7 +38,7 @@ public class GatewayTests(GatewayDb db) : IClassFixture<GatewayDb>
 
     async Task<T> Call<T>(Func<IDatabaseChatGateway, IMessageEncryptionService, Task<T>> call)
     {
-        await using var scope = db.Services.CreateAsyncScope();
+        await using var scope = db.Factory.Services.CreateAsyncScope();
         return await call(scope.ServiceProvider.GetRequiredService<IDatabaseChatGateway>(),
             scope.ServiceProvider.GetRequiredService<IMessageEncryptionService>());
     }
