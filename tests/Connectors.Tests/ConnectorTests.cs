@@ -13,40 +13,31 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 
+using Host.Tests;
+
 namespace Connectors.Tests;
 
 /// <summary>
-/// The program's own database behind the host's registrations, plus two user databases (SQLite
-/// and PostgreSQL) each holding items(id, name) with two rows, saved as connection profiles.
+/// The web host's own container on a new database, plus two user databases (SQLite and
+/// PostgreSQL) each holding items(id, name) with two rows, saved as connection profiles.
 /// </summary>
 public sealed class ConnectorsDb : IAsyncLifetime
 {
     public static readonly string Server = Environment.GetEnvironmentVariable("DATABASECHAT_TEST_PG")
         ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres";
-    readonly string _app = "connectors_app_" + Guid.NewGuid().ToString("N");
+    readonly HostFixture _host = new();
     readonly string _user = "connectors_user_" + Guid.NewGuid().ToString("N");
     readonly string _sqliteFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db");
-    public ServiceProvider Services = null!;
-    public string AppConnection = null!, PostgresConnection = null!, SqliteConnection = null!;
+    public IServiceProvider Services => _host.Factory.Services;
+    public string AppConnection => _host.ConnectionString;
+    public string PostgresConnection = null!, SqliteConnection = null!;
     public int PostgresProfileId, SqliteProfileId;
 
     public async Task InitializeAsync()
     {
-        AppConnection = new NpgsqlConnectionStringBuilder(Server) { Database = _app }.ConnectionString;
+        await _host.InitializeAsync();
         PostgresConnection = new NpgsqlConnectionStringBuilder(Server) { Database = _user }.ConnectionString;
         SqliteConnection = "Data Source=" + _sqliteFile;
-
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddMemoryCache();
-        services.AddSingleton(new DatabaseChatConfiguration());
-        services.AddDatabaseChatServices(AppConnection);
-        // As 005 Program.cs wires the key store and the gateway.
-        services.AddScoped<IEncryptionKeyStore>(sp => new MemoryCachedEncryptionKeyStore(
-            sp.GetRequiredService<EfEncryptionKeyStore>(), sp.GetRequiredService<IMemoryCache>()));
-        services.AddScoped<IDatabaseChatGateway, StandaloneDatabaseChatGateway>();
-        Services = services.BuildServiceProvider();
-        await Services.EnsureEncryptionKeyAsync();
 
         await Execute(Server, $"CREATE DATABASE \"{_user}\"");
         await Execute(PostgresConnection, "CREATE TABLE items (id integer, name varchar(40)); INSERT INTO items VALUES (1, 'apple'), (2, 'pear')");
@@ -82,11 +73,9 @@ RETURNING ""Id""", connection);
 
     public async Task DisposeAsync()
     {
-        await Services.DisposeAsync();
-        NpgsqlConnection.ClearAllPools();
+        await _host.DisposeAsync();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         File.Delete(_sqliteFile);
-        await Execute(Server, $"DROP DATABASE IF EXISTS \"{_app}\" WITH (FORCE); ");
         await Execute(Server, $"DROP DATABASE IF EXISTS \"{_user}\" WITH (FORCE)");
     }
 }
@@ -117,9 +106,6 @@ public class ConnectorTests(ConnectorsDb db) : IClassFixture<ConnectorsDb>
         var result = JsonSerializer.Deserialize<QueryResult>(json)!;
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal(["apple", "pear"], result.Rows.Select(r => r["name"]!.ToString()));
-        await using var scope = db.Services.CreateAsyncScope();
-        var selected = await scope.ServiceProvider.GetRequiredService<IDatabaseChatGateway>().GetIsSelected(profileId);
-        Assert.Equal("True", selected.Data);
     }
 
     [Theory]

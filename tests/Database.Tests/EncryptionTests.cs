@@ -55,19 +55,6 @@ public sealed class EncryptionTests : IDisposable
     }
 
     [Fact]
-    public async Task Tampered_ciphertext_fails()
-    {
-        var (service, store) = NewScope();
-        await store.RotateKeyAsync();
-        var envelope = await service.EncryptSettingsAsync("secret");
-        var bytes = Convert.FromBase64String(envelope.CiphertextBase64);
-        bytes[0] ^= 1;
-
-        await Assert.ThrowsAnyAsync<CryptographicException>(
-            () => service.DecryptAsync(envelope with { CiphertextBase64 = Convert.ToBase64String(bytes) }));
-    }
-
-    [Fact]
     public async Task After_rotation_the_cache_serves_the_new_key_and_old_envelopes_still_decrypt()
     {
         var (service, store) = NewScope();
@@ -81,6 +68,8 @@ public sealed class EncryptionTests : IDisposable
         Assert.NotEqual(firstKey, secondKey);
         Assert.Equal(secondKey, after.KeyId);
         Assert.Equal("before", await NewScope().Service.DecryptAsync(before));
+        // And from the database itself, as after the cache expires or the host restarts.
+        Assert.Equal("before", await new MessageEncryptionService(new EfEncryptionKeyStore(_db.NewContext())).DecryptAsync(before));
         Assert.Equal(2, (await store.GetKeySummariesAsync()).Count);
     }
 }

@@ -57,7 +57,7 @@ public class MigrationTests
         var active = await Strings(db.ConnectionString,
             @"SELECT ""DatabaseType"" FROM public.""DatabaseConnectionMaster"" WHERE ""Active"" ORDER BY 1");
         Assert.Equal(["db2", "firebird", "mongodb", "mysql", "oracle", "postgresql", "redis", "snowflake", "sqlite", "sqlserver"], active);
-        Assert.Single(await Strings(db.ConnectionString, @"SELECT ""KeyId"" FROM security.""EncryptionKeys"" WHERE ""IsActive"""));
+        Assert.Equal(["true"], await Strings(db.ConnectionString, @"SELECT ""IsActive""::text FROM security.""EncryptionKeys"""));
     }
 
     [Fact]

@@ -43,6 +43,17 @@ public class ConfigurationPageTests(HostFixture host) : HostPageTest(host), ICla
     }
 
     [Fact]
+    public async Task UnregisteredUserInTheBrowser_IsReloadedFromTheServer()
+    {
+        await SaveUserAsync(new Settings { Email = Email, FirstName = "Server", RegistrationNotificationSent = true });
+        StoreUserInBrowser(new Settings { Email = Email, FirstName = "Browser", RegistrationNotificationSent = false });
+
+        var page = RenderLoaded();
+
+        Assert.Equal("Server", page.Find("input[placeholder='your first name for personalize chatting.']").GetAttribute("value"));
+    }
+
+    [Fact]
     public async Task WizardSave_StoresTheProfileAndTheGridShowsIt()
     {
         await SaveUserAsync(new Settings { Email = Email, FirstName = "Ann", RegistrationNotificationSent = true });
@@ -58,6 +69,24 @@ public class ConfigurationPageTests(HostFixture host) : HostPageTest(host), ICla
         page.WaitForAssertion(() => Assert.NotNull(page.FindAll(".connection-grid-container input").FirstOrDefault(i => i.GetAttribute("value") == "Sales")));
         var labels = await ReadAsync<List<ConnectionLabel>>(Gateway.GetConnectionLabel());
         Assert.Contains(labels!, l => l.Alias == "Sales" && l.ConnectionString == host.ConnectionString);
+        // The save also discovered the connection's tables (here the program's own database).
+        Assert.Contains("AspNetUsers", await DecryptAsync(Gateway.GetTableSynonym()));
+    }
+
+    [Fact]
+    public async Task ConnectionTest_ShowsAFailedConnectionAsFailure()
+    {
+        await SaveUserAsync(new Settings { Email = Email, FirstName = "Ann", RegistrationNotificationSent = true });
+        var master = (await ReadAsync<List<ConnectionLabel>>(Gateway.GetConnectionLabelMaster()))!.First(m => m.DatabaseType == "redis");
+        await new Host.DatabaseChat.Components.classes.SaveWizard(new Settings { Email = Email }, new ConnectionWizardModel(), [master], Gateway,
+            Get<IMessageEncryptionService>(), false, Get<global::DatabaseChat.Shared.Registration.IDatabaseChatRegistrationService>())
+            .HandleSave($"localhost:1||{master.Id}||{master.ConnectionId}||{master.ConnectionId}||Cache||redis||False");
+
+        var page = RenderLoaded();
+
+        // The tester's message for a provider it can't test says nothing of an "error".
+        Assert.Contains("Failure: </span>", page.Markup);
+        Assert.DoesNotContain("Success</span>", page.Markup);
     }
 
     [Fact]
@@ -98,14 +127,20 @@ public class ConfigurationPageTests(HostFixture host) : HostPageTest(host), ICla
 public class NewVisitorTests(EmptyHostFixture host) : HostPageTest(host), IClassFixture<EmptyHostFixture>
 {
     [Fact]
-    public async Task NewVisitor_IsSentToTheSetupPageWithItsWelcome()
+    public void NewVisitor_IsSentToTheSetupPageWithItsWelcome()
     {
-        Ctx.Render<Configuration>();
-
         var navigation = Ctx.Services.GetRequiredService<NavigationManager>();
-        for (var i = 0; i < 300 && !navigation.Uri.EndsWith("/setup/true"); i++) await Task.Delay(100);
+        Loaded(Ctx.Render<Configuration>());
         Assert.EndsWith("/configuration/setup/true", navigation.Uri);
-        var setup = Ctx.Render<Configuration>(p => p.Add(c => c.initialSetup, true));
+
+        var setup = Loaded(Ctx.Render<Configuration>(p => p.Add(c => c.initialSetup, true)));
         Assert.Contains("Welcome to Database Chat Assistant!", setup.Markup);
+    }
+
+    // Each page is left only once it has loaded: the pages share the test's one database connection.
+    private IRenderedComponent<Configuration> Loaded(IRenderedComponent<Configuration> page)
+    {
+        page.WaitForAssertion(() => Assert.False(page.Markup.Contains("Retrieving Data") || Get<LoadingService>().IsLoading));
+        return page;
     }
 }

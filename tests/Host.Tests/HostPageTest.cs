@@ -48,10 +48,14 @@ public abstract class HostPageTest : IDisposable
 
     protected async Task<T?> ReadAsync<T>(Task<ServiceResult<EncryptedMessageEnvelope?>> call)
     {
+        var text = await DecryptAsync(call);
+        return text != null ? JsonSerializer.Deserialize<T>(text) : default;
+    }
+
+    protected async Task<string?> DecryptAsync(Task<ServiceResult<EncryptedMessageEnvelope?>> call)
+    {
         var result = await call;
-        return result.Success && result.Data != null
-            ? JsonSerializer.Deserialize<T>(await Get<IMessageEncryptionService>().DecryptAsync(result.Data))
-            : default;
+        return result.Success && result.Data != null ? await Get<IMessageEncryptionService>().DecryptAsync(result.Data) : null;
     }
 
     public void Dispose()

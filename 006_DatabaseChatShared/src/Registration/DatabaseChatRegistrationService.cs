@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Threading;
 using DatabaseChat.Shared.Registration;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 namespace DatabaseChat.Shared.Registration;
@@ -31,16 +30,10 @@ public sealed class DatabaseChatRegistrationService : IDatabaseChatRegistrationS
 
     public DatabaseChatRegistrationService(
         HttpClient httpClient,
-        ILogger<DatabaseChatRegistrationService> logger,
-        IConfiguration? configuration = null)
+        ILogger<DatabaseChatRegistrationService> logger)
     {
         _httpClient = httpClient;
         _logger = logger;
-        // "Registration:BaseUrl" replaces the vendor address the registration gives this client.
-        if (configuration?["Registration:BaseUrl"] is { Length: > 0 } baseUrl)
-        {
-            _httpClient.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
-        }
     }
 
     /// <summary>

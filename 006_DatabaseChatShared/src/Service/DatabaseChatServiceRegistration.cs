@@ -11,6 +11,7 @@ using DatabaseChat.Security;
 using DatabaseChat.Shared.Registration;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Infrastructure;
 
@@ -60,20 +61,21 @@ namespace DatabaseChat.Shared.Service
             services
                 .AddHttpClient<
                     IDatabaseChatRegistrationService,
-                    DatabaseChatRegistrationService>(client =>
+                    DatabaseChatRegistrationService>((sp, client) =>
                 {
                     // The trailing slash matters; without it a relative request path would replace
-                    // the last segment instead of appending.
-                    client.BaseAddress = new Uri("https://www.productvendor.example/");
+                    // the last segment instead of appending. "Registration:BaseUrl" replaces the
+                    // vendor address.
+                    client.BaseAddress = new Uri(sp.GetService<IConfiguration>()?["Registration:BaseUrl"] ?? "https://www.productvendor.example/");
                     client.Timeout = TimeSpan.FromSeconds(15);
                 });
 
             services
                 .AddHttpClient<
                     IProductFeedService,
-                    ProductFeedService>(client =>
+                    ProductFeedService>((sp, client) =>
                 {
-                    client.BaseAddress = new Uri("https://www.productvendor.example/");
+                    client.BaseAddress = new Uri(sp.GetService<IConfiguration>()?["Registration:BaseUrl"] ?? "https://www.productvendor.example/");
                     // Shorter timeout than registration because a missing feed is tolerated and
                     // returns null.
                     client.Timeout = TimeSpan.FromSeconds(10);

@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Threading;
 using DatabaseChat.DataContracts.Models;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 namespace DatabaseChat.Shared.Service;
@@ -17,16 +16,10 @@ public sealed class ProductFeedService : IProductFeedService
 
     public ProductFeedService(
         HttpClient httpClient,
-        ILogger<ProductFeedService> logger,
-        IConfiguration? configuration = null)
+        ILogger<ProductFeedService> logger)
     {
         _httpClient = httpClient;
         _logger = logger;
-        // "Registration:BaseUrl" replaces the vendor address the registration gives this client.
-        if (configuration?["Registration:BaseUrl"] is { Length: > 0 } baseUrl)
-        {
-            _httpClient.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
-        }
     }
 
     public async Task<ProductFeed?> GetAsync(CancellationToken cancellationToken = default)

@@ -302,7 +302,9 @@ public class BaseClass: ComponentBase
                 || data.Contains(@"""RegistrationNotificationSent"":false"))
             {
                 await ReloadSettings();
-                data = JsonSerializer.Serialize(SettingsModel);
+                // A visitor the server doesn't know keeps the empty value, so the caller's
+                // new-visitor path (setup page, temporary licence) still runs.
+                if (SettingsModel.FirstName != null) data = JsonSerializer.Serialize(SettingsModel);
             }
 
             return data;

@@ -1,4 +1,3 @@
-using DatabaseChat.Infrastructure.Data.SqlValidation.Services;
 using DatabaseChat.Infrastructure.Data.SqlValidation.Shared;
 
 namespace DatabaseChat.Infrastructure.Data.SqlValidation.Query;

@@ -34,28 +34,6 @@ namespace DatabaseChat.Infrastructure.Data.SqlValidation.Services
         public Task<QueryResult> ExecutePreValidatedSelectAsync(string sql, CancellationToken cancellationToken = default)
             => DispatchAsync(sql, cancellationToken);
 
-        /// <summary>
-        /// Runs generated SQL with its typed parameters (UnifiedQueryService). SqlParameterFactory
-        /// types the values for SQL Server, so other providers get the unsupported-provider error.
-        /// </summary>
-        public async Task<QueryResult> ExecuteAsync(Shared.LlmSqlResponse request, CancellationToken cancellationToken = default)
-        {
-            var (ok, error) = SqlSafetyValidator.ValidateSelectOnly(request.Sql);
-            if (!ok) return new QueryResult { Success = false, ErrorMessage = error };
-            if (_databaseConnectionType?.DatabaseType?.ToLower().Replace(" ", "") != "sqlserver")
-                return new QueryResult { Success = false, ErrorMessage = $"Unsupported database provider: {_databaseConnectionType?.DatabaseType}" };
-
-            var query = new QueryHelper.QueryRequest
-            {
-                SourceName = _databaseConnectionType.Alias ?? "",
-                ConnectionString = _databaseConnectionType.ConnectionString ?? "",
-                CommandText = request.Sql,
-                TimeoutSeconds = _databaseConnectionType.CommandTimeoutSeconds,
-                Parameters = request.Parameters.ToDictionary(p => p.Name, p => (object?)SqlParameterFactory.Create(p).Value)
-            };
-            return (await new SqlServerConnectorHelper(_databaseConnectionType).ExecuteAsync(query, cancellationToken)).ToQueryResult();
-        }
-
         private async Task<QueryResult> DispatchAsync(string sql, CancellationToken cancellationToken)
         {
             // Lowercases and strips spaces so labels such as "SQL Server" match "sqlserver". A
