@@ -1,12 +1,17 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace DatabaseChat.DataContracts.Models;
 
 /// <summary>
 /// The user's settings as the host keeps them (local storage "user") and SaveUserData reads them.
-/// KeyValues holds the AI provider JSON that AiProviderKeyStore reads.
+/// KeyValues holds the AI provider JSON that AiProviderKeyStore reads. The settings page's form
+/// refuses to save without Email and FirstName.
 /// </summary>
 public class Settings
 {
+    [Required]
     public string Email { get; set; } = string.Empty;
+    [Required]
     public string? FirstName { get; set; }
     public string? PhoneNumber { get; set; }
     public string? ConnectionString { get; set; }

@@ -137,6 +137,22 @@ public class NewVisitorTests(EmptyHostFixture host) : HostPageTest(host), IClass
         Assert.Contains("Welcome to Database Chat Assistant!", setup.Markup);
     }
 
+    [Fact]
+    public async Task SaveWithAnEmptyEmail_IsRefusedAndSavesNoUser()
+    {
+        var page = Loaded(Ctx.Render<Configuration>(p => p.Add(c => c.initialSetup, true)));
+
+        await page.InvokeAsync(() => page.Find("input[placeholder='your first name for personalize chatting.']").Change("Ann"));
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Save your changes")).Click());
+
+        Assert.DoesNotContain("saved", page.Markup);
+        Assert.Contains("invalid", page.Find("input[placeholder='your email']").ClassName);
+        await using var connection = new Npgsql.NpgsqlConnection(host.ConnectionString);
+        await connection.OpenAsync();
+        await using var count = new Npgsql.NpgsqlCommand("SELECT COUNT(*) FROM \"AspNetUsers\"", connection);
+        Assert.Equal(0L, await count.ExecuteScalarAsync());
+    }
+
     // Each page is left only once it has loaded: the pages share the test's one database connection.
     private IRenderedComponent<Configuration> Loaded(IRenderedComponent<Configuration> page)
     {
