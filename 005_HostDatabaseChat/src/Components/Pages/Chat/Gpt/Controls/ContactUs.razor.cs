@@ -24,7 +24,7 @@ public partial class ContactUs : BaseClass
 	/// </summary>
 	protected override async Task OnAfterRenderAsync(bool firstRender)
 	{
-		if (firstRender && string.IsNullOrEmpty(feedback.Email))
+		if (firstRender)
 		{
 			var data = await _localStorage.GetLocalAsync("user");
 			if (!string.IsNullOrWhiteSpace(data))
