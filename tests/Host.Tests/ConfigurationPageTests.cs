@@ -98,6 +98,8 @@ public class ConfigurationPageTests(HostFixture host) : HostPageTest(host), ICla
             Get<IMessageEncryptionService>(), false, Get<global::DatabaseChat.Shared.Registration.IDatabaseChatRegistrationService>())
             .HandleSave($"{host.ConnectionString}||{master.Id}||{master.ConnectionId}||{master.ConnectionId}||Old||postgresql||False");
         var page = RenderLoaded();
+        // The grid's buttons are bare icons: without the font that the theme imports they have no size.
+        Assert.Contains(".bi-trash", await host.Factory.CreateClient().GetStringAsync("/lib/bootstrap-icons/font/bootstrap-icons.min.css"));
 
         await Press(page, "", "button.bi-trash");
         Assert.Contains("Are you sure you want to delete this item?", page.Markup);
