@@ -207,8 +207,10 @@ namespace TestConn
                         WriteData("Dotnet process failed to start.");
                         return;
                     }
-                    exeProcess.WaitForExit();
+                    // Both pipes are drained before waiting, so a full pipe cannot block dotnet.
+                    exeProcess.BeginErrorReadLine();
                     var versionInfo = exeProcess.StandardOutput.ReadToEnd();
+                    exeProcess.WaitForExit();
                     // Each output line gets a tab; a trailing newline leaves a final line holding
                     // only a tab.
                     versionInfo = string.Join(Environment.NewLine, versionInfo.Split(new[] { Environment.NewLine }, StringSplitOptions.None).Select(line => "\t" + line));

@@ -103,16 +103,16 @@ public sealed class SchemaMetadataTool : IAgentTool
                         .ToList();
                     return (tableName, (object?)columns);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // An unknown or invalid table name simply gets no columns entry.
-                    return (tableName, (object?)null);
+                    // An unknown table name gets an empty list; a failed lookup reports its error.
+                    return (tableName, (object?)new { error = ex.Message });
                 }
             }));
 
         var columnsByTableObjects = new Dictionary<string, object>();
-        // Only tables whose lookup succeeded appear under columns; the caller reads a missing key
-        // as no column data for that table.
+        // Each looked-up table appears under columns with its column list, or with the error its
+        // lookup failed with.
         foreach (var (tableName, columns) in results)
         {
             if (columns != null)

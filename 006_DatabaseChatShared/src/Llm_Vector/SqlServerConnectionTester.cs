@@ -152,11 +152,12 @@ namespace DatabaseChat.Shared.Llm_Vector
                     }
                     case "firebird":
                     {
-                        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                        using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                        cts.CancelAfter(TimeSpan.FromSeconds(15));
                         await using var connection = new FirebirdSql.Data.FirebirdClient.FbConnection(
                             connectionString
                         );
-                        await connection.OpenAsync(cancellationToken);
+                        await connection.OpenAsync(cts.Token);
                         return ConnectionTestResult.Passed("Connection succeeded.");
                     }
                     default:

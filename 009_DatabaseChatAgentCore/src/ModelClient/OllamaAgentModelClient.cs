@@ -94,6 +94,8 @@ public sealed class OllamaAgentModelClient : IAgentModelClient
                 ex);
         }
 
+        using var responseScope = response;
+
         // The body is read before the status check so that the error message can include the
         // server's explanation.
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
