@@ -1,6 +1,7 @@
 using System.Text.Json;
 using DatabaseChat.DataContracts.Models;
 using DatabaseChat.Domain.DataContracts;
+using DatabaseChat.Infrastructure.Data.SqlValidation.Query;
 using DatabaseChat.Infrastructure.Data.SqlValidation.Results;
 using DatabaseChat.Infrastructure.Data.SqlValidation.Services;
 using DatabaseChat.Infrastructure.Startup;
@@ -112,6 +113,7 @@ public class ConnectorTests(ConnectorsDb db) : IClassFixture<ConnectorsDb>
     [InlineData("DELETE FROM items", "Only SELECT statements are allowed.")]
     [InlineData("SELECT name FROM items; DELETE FROM items", "Only a single statement is allowed.")]
     [InlineData("SELECT name FROM items -- DELETE FROM items", "Comments are not allowed.")]
+    [InlineData("SELECT name INTO\nitems_copy FROM items", "Unsafe query hints or commands detected.")]
     public async Task The_validator_refuses_before_the_database_is_reached(string sql, string error)
     {
         var connection = new ConnectionLabel { DatabaseType = "sqlite", ConnectionString = db.SqliteConnection, CommandTimeoutSeconds = 30 };
@@ -121,6 +123,17 @@ public class ConnectorTests(ConnectorsDb db) : IClassFixture<ConnectorsDb>
         Assert.Equal((false, error), (refused.Success, refused.ErrorMessage));
         var count = await new QueryExecutionService().ExecutePreValidatedSelectAsync(connection, "SELECT COUNT(*) AS n FROM items");
         Assert.Equal(2L, count.Rows[0]["n"]);
+    }
+
+    [Fact]
+    public void The_policy_refuses_select_into_and_a_table_of_another_database()
+    {
+        var policy = AllowedSchemaPolicyFactory.Create();
+        var service = new SqlValidationService();
+
+        Assert.True(service.ValidateAgainstPolicy("SELECT Region FROM vwSales", policy).IsValid);
+        Assert.Equal(["SELECT INTO is not allowed."], service.ValidateAgainstPolicy("SELECT Region INTO regions FROM vwSales", policy).Errors);
+        Assert.Equal(["Object 'vwSales' is not allowed."], service.ValidateAgainstPolicy("SELECT Region FROM sales.dbo.vwSales", policy).Errors);
     }
 
     [Fact]

@@ -61,6 +61,18 @@ public class MigrationTests
     }
 
     [Fact]
+    public async Task Business_concept_migration_runs_again_over_its_existing_tables_and_constraints()
+    {
+        using var db = new TestDatabase();
+        await using var app = Host(db.ConnectionString);
+        Assert.Equal(string.Empty, ServiceCollectionExtensions.AddAndMigrateDatabases(app));
+
+        Assert.Equal(["_202600002_MigrationVersion2"], await Strings(db.ConnectionString,
+            @"DELETE FROM ""__EFMigrationsHistory"" WHERE ""MigrationId"" LIKE '%Version2' RETURNING ""MigrationId"""));
+        Assert.Equal(string.Empty, ServiceCollectionExtensions.AddAndMigrateDatabases(app));
+    }
+
+    [Fact]
     public async Task Unreachable_database_returns_the_error_instead_of_throwing()
     {
         var wrong = new NpgsqlConnectionStringBuilder(TestDatabase.Server) { Password = "wrong-password", Database = "postgres" };

@@ -128,12 +128,8 @@ namespace DatabaseChat.Infrastructure.Data
             await connection.OpenAsync();
 
             using var command = new OracleCommand("""
-                SELECT
-                    OWNER AS SchemaName,
-                    TABLE_NAME AS TableName
-                FROM ALL_TABLES
-                WHERE OWNER = USER
-                ORDER BY TABLE_NAME;
+                SELECT SYS_CONTEXT('USERENV', 'DB_NAME') AS DatabaseName
+                FROM DUAL
                 """, connection);
 
             command.CommandTimeout = profile.CommandTimeoutSeconds;
@@ -143,7 +139,7 @@ namespace DatabaseChat.Infrastructure.Data
 
             while (await reader.ReadAsync())
             {
-                results.Add(reader.GetString(1));
+                results.Add(reader.GetString(0));
             }
 
             return results;
@@ -443,6 +439,19 @@ namespace DatabaseChat.Infrastructure.Data
 
         private static string EnsureMySqlDefaultConnection(DatabaseConnectionProfileRecord profile)
         {
+            if (string.IsNullOrWhiteSpace(profile.ConnectionString))
+            {
+                if (string.IsNullOrWhiteSpace(profile.ServerName))
+                    throw new ArgumentException("MySQL requires ServerName or ConnectionString.");
+
+                return new MySqlConnectionStringBuilder
+                {
+                    Server = profile.ServerName,
+                    UserID = profile.Username ?? string.Empty,
+                    Password = profile.Password ?? string.Empty
+                }.ConnectionString;
+            }
+
             var builder = new MySqlConnectionStringBuilder(profile.ConnectionString)
             {
                 // Avoid selecting a specific schema for SCHEMATA listing

@@ -79,9 +79,14 @@ ON public.""BusinessConceptSource"" (""BusinessConceptId"", ""Role"");");
 
             // This uniqueness rule is dropped and rebuilt further down to include SchemaName, once
             // that column exists.
-            migrationBuilder.Sql(@"ALTER TABLE public.""BusinessConceptField""
+            migrationBuilder.Sql(@"DO $$ BEGIN
+IF NOT EXISTS (SELECT 1 FROM pg_constraint WHERE conname = 'UQ_BusinessConceptField_Unique'
+    AND conrelid = 'public.""BusinessConceptField""'::regclass) THEN
+ALTER TABLE public.""BusinessConceptField""
 ADD CONSTRAINT ""UQ_BusinessConceptField_Unique""
-UNIQUE (""BusinessConceptId"", ""ConnectionProfileId"", ""TableName"", ""ColumnName"");");
+UNIQUE (""BusinessConceptId"", ""ConnectionProfileId"", ""TableName"", ""ColumnName"");
+END IF;
+END $$;");
 
             migrationBuilder.Sql(@"CREATE INDEX IF NOT EXISTS ""IX_BusinessConceptField_Lookup""
 ON public.""BusinessConceptField"" (""BusinessConceptId"", ""ConnectionProfileId"", ""TableName"", ""ColumnName"");");
@@ -123,13 +128,18 @@ ON public.""BusinessConceptField"" (""BusinessConceptId"", ""ConnectionProfileId
         ON DELETE CASCADE
 );");
 
-            migrationBuilder.Sql(@"ALTER TABLE public.""BusinessConceptJoin""
+            migrationBuilder.Sql(@"DO $$ BEGIN
+IF NOT EXISTS (SELECT 1 FROM pg_constraint WHERE conname = 'UQ_BusinessConceptJoin_Unique'
+    AND conrelid = 'public.""BusinessConceptJoin""'::regclass) THEN
+ALTER TABLE public.""BusinessConceptJoin""
 ADD CONSTRAINT ""UQ_BusinessConceptJoin_Unique""
 UNIQUE (
     ""BusinessConceptId"",
     ""LeftConnectionProfileId"", ""LeftTable"", ""LeftColumn"",
     ""RightConnectionProfileId"", ""RightTable"", ""RightColumn""
-);");
+);
+END IF;
+END $$;");
 
             migrationBuilder.Sql(@"CREATE INDEX IF NOT EXISTS ""IX_BusinessConceptJoin_Sources""
 ON public.""BusinessConceptJoin"" (""BusinessConceptId"", ""LeftConnectionProfileId"", ""RightConnectionProfileId"");");

@@ -31,7 +31,7 @@ public partial class SqlConnectorBaseHelper
         {
             try
             {
-                var connection = CreateConnection();
+                await using var connection = CreateConnection();
 
                 await connection.OpenAsync(cancellationToken);
                 await connection.CloseAsync();

@@ -41,11 +41,11 @@ namespace DatabaseChat.Infrastructure.Data.SqlValidation.Query
 
             var statement = batch.Statements[0];
 
-            if (statement is not SelectStatement)
+            if (statement is not SelectStatement select)
                 return (false, "Only SELECT statements are allowed.");
 
             var hasBadTSqlPattern = ContainsOnlySafeQueryHints(sql);
-            if (!hasBadTSqlPattern)
+            if (!hasBadTSqlPattern || select.Into != null)
                 return (false, "Unsafe query hints or commands detected.");
 
             return (true, "");

@@ -55,9 +55,15 @@ namespace DatabaseChat.Infrastructure.Data.SqlValidation.Query
 
             var statement = script.Batches[0].Statements[0];
 
-            if (statement is not SelectStatement)
+            if (statement is not SelectStatement select)
             {
                 result.Add("Only SELECT statements are allowed.");
+                return result;
+            }
+
+            if (select.Into != null)
+            {
+                result.Add("SELECT INTO is not allowed.");
                 return result;
             }
 
@@ -109,7 +115,8 @@ namespace DatabaseChat.Infrastructure.Data.SqlValidation.Query
 
                 if (string.IsNullOrEmpty(objectName))
                     Errors.Add("Unable to determine table name.");
-                else if (!isCteReference && !_policy.AllowedObjects.Contains(objectName))
+                else if (!isCteReference && (!_policy.AllowedObjects.Contains(objectName)
+                    || node.SchemaObject.DatabaseIdentifier != null || node.SchemaObject.ServerIdentifier != null))
                     Errors.Add($"Object '{objectName}' is not allowed.");
 
                 base.ExplicitVisit(node);
@@ -211,7 +218,7 @@ namespace DatabaseChat.Infrastructure.Data.SqlValidation.Query
 
             var match = Regex.Match(
                 sql,
-                @"FROM\s+(\[[^\]]+\]|[a-zA-Z0-9_\.]+)",
+                @"\bFROM\s+(\[[^\]]+\]|[a-zA-Z0-9_\.]+)",
                 RegexOptions.IgnoreCase);
 
             if (!match.Success)
