@@ -357,6 +357,7 @@ ORDER BY m.""ConnectionId"";";
         public async Task<ServiceResult<EncryptedMessageEnvelope>> Ask(EncryptedMessageEnvelope envelope)
         {
             string responseMessage = string.Empty;
+            var responseMessages = new List<string>();
 
             // Decrypt request payload
             string decryptedPayload = await DecryptEnvelope(envelope);
@@ -494,6 +495,14 @@ ORDER BY m.""ConnectionId"";";
                 {
                     break;
                 }
+                responseMessages.Add(responseMessage);
+            }
+
+            // In the other modes every selected connection answers, and several results go back
+            // together as one JSON array.
+            if (responseMessages.Count > 1)
+            {
+                responseMessage = "[" + string.Join(",", responseMessages) + "]";
             }
 
 
@@ -759,9 +768,10 @@ WHERE ""Id"" = $3";
             command.CommandText = sql;
             command.Parameters.Add(new Npgsql.NpgsqlParameter { Value = Id });
 
+            using var reader = await command.ExecuteReaderAsync();
             try
             {
-                isSelected = Convert.ToString(await command.ExecuteScalarAsync()) ?? string.Empty;
+                isSelected = await reader.ReadAsync() ? Convert.ToString(reader.GetValue(0)) ?? string.Empty : string.Empty;
                 return new ServiceResult<string> { Success = true, Data = isSelected };
             }
             catch (Exception ex)

@@ -92,6 +92,19 @@ public class GatewayTests(HostFixture db) : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public async Task Ask_in_another_mode_returns_the_result_of_each_selected_connection()
+    {
+        await Scalar(@"UPDATE ""DatabaseConnectionProfile"" SET ""IsSelected"" = false");
+        await Scalar(@"INSERT INTO ""DatabaseConnectionProfile"" (""ConnectionId"", ""DatabaseConnectionMasterId"", ""Alias"", ""DatabaseType"", ""ConnectionString"", ""IsSelected"")
+            SELECT ""ConnectionId"", ""Id"", a, 'postgresql', $1, true FROM ""DatabaseConnectionMaster"", unnest(ARRAY['pg1', 'pg2']) a WHERE ""DatabaseType"" = 'postgresql'", db.ConnectionString);
+
+        var result = await Call(async (g, enc) => await g.Ask(await enc.EncryptAsync("SELECT 1 AS n||||postgresql||Sql")));
+
+        var answers = JsonSerializer.Deserialize<List<JsonElement>>(await Decrypt(result.Data!))!;
+        Assert.Equal(2, answers.Count);
+    }
+
+    [Fact]
     public async Task GetQuestionData_asks_the_users_Ollama_provider_and_returns_its_answer()
     {
         var (url, received) = Serve("""{"message":{"role":"assistant","content":"SELECT 42"},"done":true}""");

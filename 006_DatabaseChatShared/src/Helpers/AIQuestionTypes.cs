@@ -392,8 +392,10 @@ namespace DatabaseChat.Shared.Helpers
             // Get text before FROM
             string select = question.ToLower();
             // The match is on the lowercased copy but the index is applied to the original text.
-            // Any occurrence of the letters "from" counts, including inside a longer word.
-            int fromIndex = select.IndexOf("from");
+            // Only the whole word "from" counts, so a column such as o.DateFrom does not end the
+            // list.
+            var fromMatch = Regex.Match(select, @"\bfrom\b");
+            int fromIndex = fromMatch.Success ? fromMatch.Index : -1;
 
             // No "from" at all means there is no select list to read, so every column is
             // requested.

@@ -245,8 +245,8 @@ public static class CommonHelper
         }
 
         // This is reached only when no column matched, so an operator here means the filter names
-        // no column.
-        if (ContainsComparisonOperator(normalizedQuestion))
+        // no column. The question is read as given, since normalising removes symbols such as ">".
+        if (ContainsComparisonOperator(question))
         {
             return new ColumnMatchResult
             {

@@ -875,7 +875,7 @@ WHERE NOT EXISTS
                     TABLE_NAME AS TableName
                 FROM ALL_TABLES
                 WHERE OWNER = USER
-                ORDER BY TABLE_NAME;",
+                ORDER BY TABLE_NAME",
             // MySQL
             "mysql.data.mysqlclient" => @"
                 SELECT
@@ -1025,7 +1025,7 @@ WHERE NOT EXISTS
                 ORDER BY ORDINAL_POSITION",
 
             // IBM DB2
-            "ibm.data.db2" => @"
+            "ibm.data.db2" => $@"
                 SELECT
                     tabschema AS SchemaName,
                     tabname AS TableName,
@@ -1037,6 +1037,8 @@ WHERE NOT EXISTS
                     --nulls AS is_nullable
                 FROM syscat.columns
                 WHERE tabschema NOT LIKE 'SYS%'
+                  AND tabschema = '{schemaName}'
+                  AND tabname = '{tableName}'
                 ORDER BY tabschema, tabname, colno;",
 
             // Snowflake

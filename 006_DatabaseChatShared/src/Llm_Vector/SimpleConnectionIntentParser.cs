@@ -55,7 +55,7 @@ public class SimpleConnectionIntentParser : IConnectionIntentParser
         // all give "myhost"; backslashes are kept for instance names such as "host\inst".
         var match = Regex.Match(
             text,
-            @"(?:server|host|data source)\s*(?:is|=|:)?\s*(?<value>[A-Za-z0-9_\-\.\\]+)",
+            @"\b(?:server|host|data source)\b\s*(?:is|=|:)?\s*(?<value>[A-Za-z0-9_\-\.\\]+)",
             RegexOptions.IgnoreCase);
 
         if (match.Success)
@@ -82,7 +82,7 @@ public class SimpleConnectionIntentParser : IConnectionIntentParser
         // first backslash.
         var match = Regex.Match(
             text,
-            @"(?:database|db|initial catalog)\s*(?:is|=|:)?\s*(?<value>[A-Za-z0-9_\-\.]+)",
+            @"\b(?:database|db|initial catalog)\b\s*(?:is|=|:)?\s*(?<value>[A-Za-z0-9_\-\.]+)",
             RegexOptions.IgnoreCase);
 
         if (match.Success)

@@ -105,9 +105,9 @@ namespace DatabaseChat.Shared.Llm_Vector
                         // A malformed MongoDB URL throws here, before the inner try, so it reaches
                         // the outer catch and gets the summarized message.
                         var url = new MongoDB.Driver.MongoUrl(connectionString);
-                        // A URL with no database path yields a null name, which is replaced with
-                        // an empty string before GetDatabase.
-                        var dbName = url.DatabaseName ?? string.Empty;
+                        // A URL with no database path yields a null name; the ping then goes to
+                        // "admin", since GetDatabase rejects an empty name.
+                        var dbName = url.DatabaseName ?? "admin";
 
                         // Creating the client does not contact the server. The ping below forces a
                         // round trip, so that is where an unreachable server or bad credentials

@@ -174,8 +174,8 @@ namespace DatabaseChat.Shared.Helpers.BusinessConcepts
         }
 
         /// <summary>
-        /// With includeSchema the output is catalog.source.schema.column, and tableName is not
-        /// used. The source name takes the place usually held by the schema.
+        /// With includeSchema the output is catalog.schema.table.column, and sourceName is not
+        /// used.
         /// </summary>
         static string FormatJoinSide(
             string sourceName,
@@ -187,7 +187,7 @@ namespace DatabaseChat.Shared.Helpers.BusinessConcepts
         {
             if (includeSchema)
             {
-                return $"{initialCatalog}.{sourceName}.{schemaName}.{columnName}";
+                return $"{initialCatalog}.{schemaName}.{tableName}.{columnName}";
             }
             else
             {

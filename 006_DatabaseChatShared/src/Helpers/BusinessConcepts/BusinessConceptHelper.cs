@@ -78,7 +78,7 @@ public static class BusinessConceptHelper
             .Where(c => !string.IsNullOrWhiteSpace(c.tableName) && !string.IsNullOrWhiteSpace(c.columnName))
             .Select(c => new BusinessConceptField
             {
-                BusinessConceptId = workspace.DatabaseConnectionMasterId,
+                BusinessConceptId = businessConceptId,
                 ConnectionProfileId = workspace.Id,
                 SourceRole = workspace.Role ?? "",
                 SourceAlias = workspace.Alias ?? "",

@@ -23,7 +23,7 @@ public static class NaturalLanguageGenerateSql
 
     /// <summary>
     /// Fixes table order in the FROM/JOIN chain; a detected table not listed here is dropped from
-    /// the query.
+    /// the query, unless no detected table is listed.
     /// </summary>
     public static string[] preferred =
     {
@@ -49,15 +49,16 @@ public static class NaturalLanguageGenerateSql
         QueryIntent intent,
         SqlDialect dialect)
     {
-        // Throws if no detected table is in preferred, because orderedTables[0] is read below.
+        // When no detected table is in preferred, the query reads the first detected table alone.
         var orderedTables = OrderTables(intent.Tables);
+        if (orderedTables.Count == 0) orderedTables.AddRange(intent.Tables.Take(1));
 
         var sql = new StringBuilder();
 
         sql.Append("SELECT ");
 
-        // SQL Server limits rows with TOP after SELECT; the other dialects use FETCH FIRST at the
-        // end.
+        // SQL Server limits rows with TOP after SELECT; MySQL uses LIMIT and the other dialects
+        // FETCH FIRST at the end.
         if (intent.Top is not null &&
             dialect == SqlDialect.SqlServer)
         {
@@ -68,8 +69,8 @@ public static class NaturalLanguageGenerateSql
 
         sql.AppendLine($"FROM {orderedTables[0]}");
 
-        // Each join's left table must already appear earlier in the chain; preferred's order keeps
-        // that true for every approved pair.
+        // Each join's left table already appears earlier in the chain, because BuildJoinPath
+        // skips a pair whose left table is not reached from the FROM table.
         var joins = BuildJoinPath(orderedTables);
 
         foreach (var join in joins)
@@ -81,9 +82,13 @@ public static class NaturalLanguageGenerateSql
                 $"ON {join.LeftTable}.{Quote(join.LeftColumn, dialect)} = {join.RightTable}.{Quote(join.RightColumn, dialect)}");
         }
 
+        // A date table that is not in the query is not filtered on, as with a range that has no
+        // filter ("1 = 1").
         if (intent.DateRange is not null &&
             intent.DateTable is not null &&
-            intent.DateColumn is not null)
+            intent.DateColumn is not null &&
+            joins.Select(j => j.RightTable).Prepend(orderedTables[0])
+                .Contains(intent.DateTable, StringComparer.OrdinalIgnoreCase))
         {
             sql.AppendLine(
                 $"WHERE {BuildDateFilter(intent.DateTable,intent.DateColumn,intent.DateRange,dialect)}");
@@ -95,8 +100,9 @@ public static class NaturalLanguageGenerateSql
                 SqlDialect.Postgresql or
                 SqlDialect.MySql)
         {
-            sql.AppendLine(
-                $"FETCH FIRST {intent.Top.Value} ROWS ONLY");
+            sql.AppendLine(dialect == SqlDialect.MySql
+                ? $"LIMIT {intent.Top.Value}"
+                : $"FETCH FIRST {intent.Top.Value} ROWS ONLY");
         }
 
         // Drops the trailing newline so the semicolon ends the last clause.

@@ -6,20 +6,22 @@ public static class NaturalLanguageHelper
 {
 
     /// <summary>
-    /// Keeps approved pairs whose both tables are present, in ApprovedJoins order; tables with no
-    /// approved pair to another present table are never joined.
+    /// Keeps approved pairs whose both tables are present and whose left table is the first table
+    /// or already joined, in ApprovedJoins order; tables not reached that way are never joined.
     /// </summary>
     public static List<JoinRule> BuildJoinPath(List<string> tables)
     {
         var joins =
             new List<JoinRule>();
+        var reached = tables.Take(1).ToList();
 
         foreach (var j in NaturalLanguageGenerateSql.ApprovedJoins)
         {
-            if (tables.Contains(j.LeftTable) &&
+            if (reached.Contains(j.LeftTable) &&
                 tables.Contains(j.RightTable))
             {
                 joins.Add(j);
+                reached.Add(j.RightTable);
             }
         }
 
