@@ -31,7 +31,7 @@ public class Program
             builder.Configuration.AddJsonFile($"appsettings.{environmentName}.json", optional: true, reloadOnChange: true);
             builder.Configuration.AddEnvironmentVariables();
 
-            var managementSettings = new ConfigurationBuilder().AddJsonFile($"appsettings.{environmentName}.json", optional: false, reloadOnChange: true).Build();
+            var managementSettings = new ConfigurationBuilder().AddJsonFile($"appsettings.{environmentName}.json", optional: true, reloadOnChange: true).Build();
 
             var urls = managementSettings["Urls"] ?? "http://localhost:5055";
                 
@@ -106,7 +106,7 @@ public class Program
             builder.Services.AddScoped<IFeedbackService, FeedbackService>();
 
             builder.Services.AddServerSideBlazor()
-                .AddCircuitOptions(options => options.DetailedErrors = true);
+                .AddCircuitOptions(options => options.DetailedErrors = environmentName == "Development");
             builder.Services.AddRazorComponents();
             TrialFile.CreateTrialFile();
 
@@ -138,6 +138,7 @@ public class Program
             builder.Logging.AddConsole();
 
             builder.Services.AddScoped<AiBuilderStateService>();
+            builder.Services.AddScoped<FooterValues>();
 
             builder.Services.AddSingleton(new DatabaseChat.Shared.AgentModeOptions
             {
@@ -228,7 +229,7 @@ public class Program
                 var plaintext = await encryptionService.DecryptAsync(request.Message, ct);
 
                 return Results.Ok(new { success = true, plaintext });
-            });
+            }).RequireAuthorization("AdminOnly");
 
             app.MapGet("/shutdown", (IHostApplicationLifetime lifetime) =>
             {
@@ -270,7 +271,7 @@ public class Program
     </div>
 </body>
 </html>", "text/html");
-            });
+            }).RequireAuthorization("AdminOnly");
 
             app.Run();
         }

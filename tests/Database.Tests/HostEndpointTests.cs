@@ -41,10 +41,13 @@ public sealed class HostEndpointTests : IDisposable
         => await client.PostAsJsonAsync("/api/messages", new { message = envelope });
 
     [Fact]
-    public async Task Messages_returns_the_plaintext_and_a_tampered_envelope_fails_while_the_host_keeps_serving()
+    public async Task Messages_needs_the_configured_admin_returns_the_plaintext_and_a_tampered_envelope_fails_while_the_host_keeps_serving()
     {
-        var client = _host.CreateClient();
         var envelope = await Encrypt(_host, "hello");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Send(_host.CreateClient(), envelope)).StatusCode);
+
+        using var admin = _host.WithWebHostBuilder(b => b.UseSetting("AuthStandIn:Admin", "admin"));
+        var client = admin.CreateClient();
 
         var tampered = await Send(client, envelope with { TagBase64 = Convert.ToBase64String(new byte[16]) });
         var response = await Send(client, envelope);
@@ -71,10 +74,13 @@ public sealed class HostEndpointTests : IDisposable
     }
 
     [Fact]
-    public async Task Shutdown_shows_its_page_and_stops_the_host()
+    public async Task Shutdown_needs_the_configured_admin_shows_its_page_and_stops_the_host()
     {
-        var page = await _host.CreateClient().GetStringAsync("/shutdown");
-        var stopping = _host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping;
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _host.CreateClient().GetAsync("/shutdown")).StatusCode);
+
+        using var admin = _host.WithWebHostBuilder(b => b.UseSetting("AuthStandIn:Admin", "admin"));
+        var page = await admin.CreateClient().GetStringAsync("/shutdown");
+        var stopping = admin.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping;
 
         Assert.Contains("DatabaseChat has been closed.", page);
         await Task.Delay(TimeSpan.FromSeconds(5), stopping).ContinueWith(_ => { });

@@ -90,6 +90,20 @@ public class ConfigurationPageTests(HostFixture host) : HostPageTest(host), ICla
     }
 
     [Fact]
+    public async Task WizardHandleSave_UsesTheGivenConnectionIdAndReportsAFailedSave()
+    {
+        await SaveUserAsync(new Settings { Email = Email, FirstName = "Ann", RegistrationNotificationSent = true });
+        var masters = (await ReadAsync<List<ConnectionLabel>>(Gateway.GetConnectionLabelMaster()))!;
+        var (postgres, mysql) = (masters.First(m => m.DatabaseType == "postgresql"), masters.First(m => m.DatabaseType == "mysql"));
+        var wizard = new Host.DatabaseChat.Components.classes.SaveWizard(new Settings { Email = Email }, new ConnectionWizardModel(), masters, Gateway,
+            Get<IMessageEncryptionService>(), true, Get<global::DatabaseChat.Shared.Registration.IDatabaseChatRegistrationService>());
+
+        // The profile is stored, but its tables can't be read from a server that isn't there.
+        Assert.StartsWith("error", await wizard.HandleSave($"Host=127.0.0.1;Port=1;Database=none||{postgres.Id}||{postgres.ConnectionId}||{mysql.ConnectionId}||Down||postgresql||True"));
+        Assert.Contains((await ReadAsync<List<ConnectionLabel>>(Gateway.GetConnectionLabel()))!, l => l.Alias == "Down" && l.DatabaseType == "postgresql");
+    }
+
+    [Fact]
     public async Task GridDelete_AsksToConfirmThenRemovesTheProfile()
     {
         await SaveUserAsync(new Settings { Email = Email, FirstName = "Ann", RegistrationNotificationSent = true });

@@ -2,12 +2,20 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Bunit;
+using DatabaseChat.DataContracts.Models;
+using DatabaseChat.Infrastructure.Data.SqlValidation.Shared;
 using Host.DatabaseChat.Components.classes;
 using Host.DatabaseChat.Components.Layout;
 using Host.DatabaseChat.Components.Pages.Chat.Gpt.Controls;
+using Host.DatabaseChat.Components.Pages.NaturalLanguage.Classes;
+using Host.DatabaseChat.Components.Pages.NaturalLanguage.Modals;
 using Host.DatabaseChat.Components.Services;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Server;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace Host.Tests;
 
@@ -58,5 +66,69 @@ public class OtherPagesTests(HostFixture host) : HostPageTest(host), IClassFixtu
         Assert.Contains("PostgreSQL is down", layout.Find(".dc-startup-error").TextContent);
         Get<LoadingService>().Hide();
         Get<StartupStatusService>().Clear();
+    }
+
+    [Fact]
+    public void HostStartsWithoutTheEnvironmentsSettingsFile_AndSendsNoDetailedCircuitErrors()
+    {
+        Environment.SetEnvironmentVariable("EnvironmentName", "Staging");
+        try
+        {
+            using var staging = new WebApplicationFactory<Program>();
+            Assert.False(staging.Services.GetRequiredService<IOptions<CircuitOptions>>().Value.DetailedErrors);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("EnvironmentName", null);
+        }
+    }
+
+    [Fact]
+    public void FooterTotals_AreKeptPerCircuit()
+    {
+        using var other = host.Factory.Services.CreateScope();
+        Get<FooterValues>().sqlResults = new QueryResult { Columns = ["Amount"], Rows = [new() { ["Amount"] = 5m }] };
+
+        Assert.Equal(5m.ToString("N2"), Get<FooterValues>().GetFooterValue("Amount"));
+        Assert.Equal("", other.ServiceProvider.GetRequiredService<FooterValues>().GetFooterValue("Amount"));
+    }
+
+    private static QueryTableSelection Orders() =>
+        new() { TableName = "Orders", ColumnSelections = [new ColumnInfo { ColumnName = "Amount", DataType = "decimal", Semantic = "Numeric" }] };
+
+    [Fact]
+    public async Task FilterModal_ApplyBeforeAColumnIsPicked_SavesNoFilter()
+    {
+        var saved = 0;
+        var table = Orders();
+        var modal = Ctx.Render<FilterModal>(p => p.Add(m => m.IsVisible, true).Add(m => m.Tables, [table])
+            .Add(m => m.ColumnsByTable, new() { ["Orders"] = table.ColumnSelections }).Add(m => m.OnSave, _ => saved++));
+
+        await modal.InvokeAsync(() => modal.Find(".dc-modal-save").Click());
+
+        Assert.Equal(0, saved);
+    }
+
+    [Fact]
+    public async Task GroupingModal_SavesTheFunctionItShows()
+    {
+        QueryGroupDefinition? saved = null;
+        var modal = Ctx.Render<GroupingModal>(p => p.Add(m => m.IsVisible, true).Add(m => m.Tables, [Orders()])
+            .Add(m => m.TableNames, ["Orders"]).Add(m => m.OnSave, g => saved = g));
+
+        await modal.InvokeAsync(() => modal.Find("input[type=radio]").Change(true));
+        await modal.InvokeAsync(() => modal.Find(".dc-modal-save").Click());
+
+        Assert.Equal(modal.Find("select").GetAttribute("value"), saved!.AggregateType.ToString());
+    }
+
+    [Fact]
+    public void SortingModal_LeavesTheTablesColumnTypingAlone()
+    {
+        var table = Orders();
+
+        Ctx.Render<SortingModal>(p => p.Add(m => m.IsVisible, true).Add(m => m.Tables, [table]).Add(m => m.TableNames, ["Orders"]));
+
+        Assert.Equal("Numeric", table.ColumnSelections[0].Semantic);
     }
 }

@@ -35,7 +35,7 @@ namespace Host.DatabaseChat.Components.ChatComponents
 
         private PaginationState connectionPagination = new() { ItemsPerPage = 10 };
 
-        private string errorMessage = string.Empty;
+        private readonly Dictionary<int, string> errorMessage = new();
 
         private readonly Dictionary<int, bool> _visibleRows = [];
         private DisplayAMessage saveMessage = new();
@@ -239,11 +239,10 @@ namespace Host.DatabaseChat.Components.ChatComponents
             }
             else if (row.Status == ConnectionTestStatus.Failure.ToString())
             {
-                // The failure text comes from the single shared errorMessage field, so every
-                // failed row shows the message of the most recent test, not its own.
+                // Each failed row shows the message of its own most recent test.
                 builder.AddMarkupContent(17, FailureMarkup);
                 builder.OpenElement(18, "label");
-                builder.AddContent(19, errorMessage);
+                builder.AddContent(19, errorMessage.GetValueOrDefault(row.Id));
                 builder.CloseElement();
             }
             else
@@ -403,13 +402,13 @@ namespace Host.DatabaseChat.Components.ChatComponents
 
                 if (!result.Success)
                 {
-                    errorMessage = result.Message;
+                    errorMessage[row.Id] = result.Message;
                     row.Status = ConnectionTestStatus.Failure.ToString();
 
                     return;
                 }
 
-                errorMessage = string.Empty;
+                errorMessage.Remove(row.Id);
                 row.Status = ConnectionTestStatus.Happy.ToString();
 
                 // Only a passing test marks the row selected and saves it; a failed test returns

@@ -17,8 +17,8 @@ namespace Host.DatabaseChat.Components.classes
             _encryptionService = encryptionService;
         }
         /// <summary>
-        /// Returns null when the gateway call fails or carries no data; callers must handle null as
-        /// well as text.
+        /// Returns null when encryption or the gateway call fails or carries no data; callers must
+        /// handle null as well as text.
         /// </summary>
         public async Task<string> AskInitialQuestionAsync(global::DatabaseChat.DataContracts.Models.Settings settings, string question)
         {
@@ -31,9 +31,10 @@ namespace Host.DatabaseChat.Components.classes
             };
 
             var plainText = JsonSerializer.Serialize(initialAskQuestion);
-            // If encryption throws, the envelope built below with KeyId "error" is still sent to
-            // the gateway instead of aborting the call.
+            // If encryption throws, EncryptPlainText returns an envelope with KeyId "error", and
+            // the call ends with null instead of sending it to the gateway.
             var encryptedOData = await EncryptPlainText(plainText, "DatabaseAssistant");
+            if (encryptedOData.KeyId == "error") return null;
 
             global::DatabaseChat.Shared.Model.ServiceResult<global::DatabaseChat.DataContracts.Models.Security.EncryptedMessageEnvelope> serviceResult =
                 await _databaseChatGateway.GetQuestionData(encryptedOData);

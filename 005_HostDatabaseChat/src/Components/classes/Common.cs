@@ -16,13 +16,12 @@ namespace Host.DatabaseChat.Components.classes;
 public class Common
 {
     /// <summary>
-    /// The storage read blocks on .Result instead of awaiting, so this method completes
-    /// synchronously even though it returns a Task.
+    /// Returns the alias of the settings' connection profile from the stored alias list.
     /// </summary>
     public async Task<string> GetProviderDisplayName(Services.LocalStorageService localStorage, Settings settings)
     {
         // Fetch the current label's alias from localStorage
-        var labelsJson = localStorage.GetLocalAsync("aliasList").Result;
+        var labelsJson = await localStorage.GetLocalAsync("aliasList");
 
         // If there is no alias list, return an empty name
        if (string.IsNullOrWhiteSpace(labelsJson))

@@ -6,16 +6,15 @@ using System.Linq;
 namespace Host.DatabaseChat.Components.classes;
 
 /// <summary>
-/// The static sqlResults field is shared by every caller in the process, not per user or per
-/// circuit.
+/// Registered scoped, so each circuit has its own sqlResults.
 /// </summary>
-public static class FooterValues
+public class FooterValues
 {
-    public static QueryResult sqlResults;
+    public QueryResult sqlResults;
 
     //Builds the footer that displays the totals for columns like revenue or cost
 
-    public static string GetFooterValue(string column)
+    public string GetFooterValue(string column)
     {
         // The column-name filter runs before the data check, so a column that is never totaled
         // skips the row scan.
@@ -86,9 +85,9 @@ public static class FooterValues
             return false;
 
         string lower = columnName.ToLowerInvariant();
-        // The "id" check runs first, so "paid" and "void_amount_id" are excluded even though they
-        // contain summable words.
-        if (lower.EndsWith("id", StringComparison.Ordinal))
+        // The "id" check runs first, so "void_amount_id" is excluded even though it contains a
+        // summable word; a name ending in "paid" is not an identifier.
+        if (lower.EndsWith("id", StringComparison.Ordinal) && !lower.EndsWith("paid", StringComparison.Ordinal))
             return false;
         // Never total percentage/margin/average/metadata columns
         if (NonSummableKeywords.Any(lower.Contains))
@@ -118,7 +117,7 @@ public static class FooterValues
     // --------------------------------------------------
     // Add the TOTAL row into QueryResult BEFORE binding
     // --------------------------------------------------
-    public static void AddTotalsRow()
+    public void AddTotalsRow()
     {
         // Calling this twice appends a second TOTAL row, because the loop below does not skip
         // existing totals rows.

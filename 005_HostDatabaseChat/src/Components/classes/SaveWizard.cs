@@ -71,23 +71,23 @@ public class SaveWizard
             IsSelected = true,
             Status = ConnectionTestStatus.Nottested.ToString(),
             AliasName = alias,
-            ConnectionId = profileId == null ? "0" : profileId,
+            ConnectionId = result,
             IsEdit = true,
             DatabaseType = databaseType
         };
 
-        // Any save failure is hidden. gridRow.Status is set to "Saved" but is not returned, and
-        // the method always returns "no data".
+        // A failed save leaves an "error: ..." status on gridRow, which is returned; a save that
+        // went through returns "no data".
         try
         {
             await SaveRowAsync(gridRow);
         }
-        catch
+        catch (Exception ex)
         {
-            gridRow.Status = "Saved";
+            gridRow.Status = "error: " + ex.Message;
         }
 
-        return "no data";
+        return gridRow.Status.StartsWith("error") ? gridRow.Status : "no data";
     }
 
     private async Task<int> SaveRowAsync(ConnectionGridRow row)
@@ -143,7 +143,7 @@ public class SaveWizard
             ServiceResult<string> resultObject = await _wizardDatabaseChatGateway.SetConnectionLabel(encryptionResult);
             try
             {
-                if (!resultObject.Success) return 0;
+                if (!resultObject.Success) { row.Status = "error: " + resultObject.ErrorMessage; return 0; }
                 if (resultObject.Data == null) return 0;
                 // The reply is "profileId||historyValue". The first part becomes the row id.
                 var sqlServerPid = resultObject.Data.ToString().Split( "||");
@@ -189,9 +189,9 @@ public class SaveWizard
             //
             return returnedProfileId;
         }
-        catch
+        catch (Exception ex)
         {
-            row.Status = "Saved";
+            row.Status = "error: " + ex.Message;
         }
         return 0;
     }

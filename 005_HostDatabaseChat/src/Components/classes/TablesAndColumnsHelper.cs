@@ -28,15 +28,16 @@ namespace Host.DatabaseChat.Components.classes
             try
             {
                 var response = await _tableAndColumnDatabaseChatGateway.AddTableAndColumns(encryptedBody);
-                // A failed call or empty payload ends the call quietly, so the caller never learns
-                // whether the add took effect.
-                if (!response.Success || response.Data == null) return;
+                // A failed call throws, so the caller learns the add did not take effect.
+                if (!response.Success) throw new InvalidOperationException(response.ErrorMessage);
+                if (response.Data == null) return;
                 // The decrypted reply is read but not passed on to the caller.
                 string addTableAndColumns = await _encryptionService.DecryptAsync(response.Data, CancellationToken.None);
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Add Table and Columns error " + ex.Message);
+                throw;
             }
         }
         public async Task<List<string>> GetTableAndColumns(TableAndColumns tableAndColumns)
@@ -55,15 +56,12 @@ namespace Host.DatabaseChat.Components.classes
             catch (Exception ex)
             {
                 Console.WriteLine("workspace save error " + ex.Message);
-                // On an exception the returned list holds one error message instead of names, so
-                // callers cannot tell it apart from a real result by type alone.
-                var workspaceList = new List<string> { "Workspace(s) save failed, error: " + ex.Message };
-                return workspaceList;
+                // An exception is a failure like a failed call: null, not a list of names.
+                return null;
             }
         }
         /// <summary>
-        /// Never throws: if encryption fails it returns an envelope whose key id is "error" and
-        /// whose ciphertext field carries the message text, and that envelope is still sent on.
+        /// If encryption fails the exception reaches the caller, so nothing is sent on.
         /// </summary>
         private async Task<EncryptedMessageEnvelope> EncryptPlainText(string messageText, string mode)
         {
@@ -76,7 +74,7 @@ namespace Host.DatabaseChat.Components.classes
             catch (Exception ex)
             {
                 Console.WriteLine("Encrypt Plain Text error " + ex.Message);
-                return new EncryptedMessageEnvelope("error", string.Empty, string.Empty, "Encryption failed: " + ex.Message);
+                throw;
             }
         }
     }

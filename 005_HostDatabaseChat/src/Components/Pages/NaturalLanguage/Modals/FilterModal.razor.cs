@@ -339,20 +339,17 @@ public class FilterModal : ComponentBase
                     string firstColMame = string.Empty;
                     foreach (var col in TableMapSelection)
                     {
-                        // This writes Semantic onto the ColumnInfo objects taken from Tables, so
-                        // the caller's column objects change as well.
-                        col.Semantic = ColumnSemanticType.All.ToString();
-                        list.Add(col);
-                        // Despite its name, this ends up holding the last column's name, since it
-                        // is overwritten on each pass.
-                        firstColMame = col.ColumnName;
+                        // Semantic is set on a copy, so the caller's column objects keep their own.
+                        list.Add(new ColumnInfo { SchemaName = col.SchemaName, ColumnName = col.ColumnName, DataType = col.DataType, CharacterMaximumLength = col.CharacterMaximumLength, Semantic = ColumnSemanticType.All.ToString() });
+                        // Holds the first column's name.
+                        if (firstColMame.Length == 0) firstColMame = col.ColumnName;
                     }
                     if (list.Count > 0)
                     {
                         ColumnsByTable.Add(tableName, list);
                         // Without an existing filter, the default choice moves to each newly added
                         // table in turn. For example, if tables A (x, y) and B (z) are both added,
-                        // the selection ends as B.z, and with only A it would be A.y.
+                        // the selection ends as B.z, and with only A it would be A.x.
                         if (!hasExistingFilter)
                         {
                             _selectedTableName = tableName;
@@ -379,10 +376,11 @@ public class FilterModal : ComponentBase
 
     /// <summary>
     /// Nulls become empty strings, so the page always receives non-null text, including Value2 for
-    /// operators that take one value.
+    /// operators that take one value. Until a column is picked Apply saves nothing.
     /// </summary>
     private Task Save()
     {
+        if (string.IsNullOrEmpty(_selectedColumnName)) return Task.CompletedTask;
         var filter = new Classes.QueryFilterDefinition
         {
             TableName = _selectedTableName ?? string.Empty,

@@ -46,7 +46,7 @@ namespace Host.DatabaseChat.Components.Pages.NaturalLanguage.Modals
         public EventCallback OnCancel { get; set; }
 
         private QueryGroupDefinition _pendingColumns = new QueryGroupDefinition();
-        private string SelectedAggregateText = QueryAggregateType.Sum.ToString();
+        private string SelectedAggregateText = QueryAggregateType.Count.ToString();
         private QueryAggregateType _selectedFunction;
 
         private string _selectedTableName = "Please select";
@@ -344,9 +344,8 @@ namespace Host.DatabaseChat.Components.Pages.NaturalLanguage.Modals
                         // TableNames with no matching entry in Tables yields an empty list, so no
                         // grouping entry is added for it.
                         List<ColumnInfo> tableColumns = Tables.FirstOrDefault(s => s.TableName == tableName)?.ColumnSelections ?? new List<ColumnInfo>();
-                        // This overwrites Semantic on the ColumnInfo objects held by the caller's
-                        // Tables list, not on copies. The change is visible outside this dialog.
-                        tableColumns.ForEach(p => p.Semantic = (ColumnSemanticType.None).ToString());
+                        // Semantic is set on copies, so the caller's Tables list keeps its own.
+                        tableColumns = tableColumns.Select(p => new ColumnInfo { SchemaName = p.SchemaName, ColumnName = p.ColumnName, DataType = p.DataType, CharacterMaximumLength = p.CharacterMaximumLength, Semantic = ColumnSemanticType.None.ToString() }).ToList();
 
                         foreach (ColumnInfo column in tableColumns)
                         {
@@ -369,9 +368,8 @@ namespace Host.DatabaseChat.Components.Pages.NaturalLanguage.Modals
                             {
                                 _selectedTableName = "Please Select a column";
                                 disableAll = true;
-                                // Count is applied only when no previous group exists.
-                                // SelectedAggregateText still holds its initial "Sum", so the
-                                // dropdown can show Sum while Count would be saved.
+                                // Count is applied only when no previous group exists; the
+                                // dropdown's initial text is Count as well.
                                 _selectedFunction = QueryAggregateType.Count;
                             }
                         }
@@ -422,11 +420,11 @@ namespace Host.DatabaseChat.Components.Pages.NaturalLanguage.Modals
         }
 
         /// <summary>
-        /// Any null name is stored as an empty string. If nothing was picked, the placeholder in
-        /// _selectedTableName and an empty column name are passed on as they stand.
+        /// Any null name is stored as an empty string. Until a column is picked Apply saves nothing.
         /// </summary>
         private Task Save()
         {
+            if (string.IsNullOrEmpty(_selectedColumnName)) return Task.CompletedTask;
             _pendingColumns = new QueryGroupDefinition
             {
                 TableName = _selectedTableName ?? string.Empty,

@@ -53,9 +53,8 @@ public partial class SortingModal : ComponentBase
                                   FirstOrDefault(s => s.TableName == tableKey)?.ColumnSelections
                               ?? [];
 
-                // This edits the ColumnInfo objects held by the matching table selection, not
-                // copies, so their Semantic becomes String there as well.
-                columns.ForEach(p => p.Semantic = ColumnSemanticType.String.ToString());
+                // Semantic is set on copies, so the matching table selection keeps its own.
+                columns = columns.Select(p => new ColumnInfo { SchemaName = p.SchemaName, ColumnName = p.ColumnName, DataType = p.DataType, CharacterMaximumLength = p.CharacterMaximumLength, Semantic = ColumnSemanticType.String.ToString() }).ToList();
 
                 // This adds to the dictionary the parent passed in, so the parent's instance gains
                 // these entries too.

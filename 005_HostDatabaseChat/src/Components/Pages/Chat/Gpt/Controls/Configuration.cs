@@ -782,19 +782,18 @@ public class Configuration:BaseClass, IDisposable
                  await saveMessage.ShowAsync("Your settings changes have been saved!",6000,"success");
              break;
          case FormAction.Delete:
-             await ClearingAllHistory();
+             var cleared = await ClearingAllHistory();
              if(saveMessage != null)
-                 await saveMessage.ShowAsync("Your History has been cleared!",6000,"success");
+                 await saveMessage.ShowAsync(cleared ? "Your History has been cleared!" : "Your History could not be cleared.",6000,cleared ? "success" : "error");
              break;
         }
     }
 
     /// <summary>
-    /// Every early return leaves QuestionsList unchanged: a failed response, empty decrypted JSON,
-    /// or an empty list. Any exception ends quietly as well, and the finally always clears the
-    /// loader and the busy flag.
+    /// Returns false, leaving QuestionsList unchanged, on a failed response, empty decrypted JSON
+    /// or any exception; the finally always clears the loader and the busy flag.
     /// </summary>
-    private async Task ClearingAllHistory()
+    private async Task<bool> ClearingAllHistory()
     {
         try
         {
@@ -802,20 +801,20 @@ public class Configuration:BaseClass, IDisposable
             var response = await _databaseChatGateway.DeleteUserHistory(SettingsModel?.Email?.Trim()??string.Empty, "all");
             if (!response.Success || response.Data == null)
             {
-                return;
+                return false;
             }
 
             // The response payload is encrypted and must be decrypted before JSON parsing.
             var json = await _encryptionService.DecryptAsync(response.Data, CancellationToken.None);
             if (string.IsNullOrWhiteSpace(json))
             {
-                return;
+                return false;
             }
 
             var questions = JsonSerializer.Deserialize<List<AspNetUserHistoryDto>>(json);
-            if (questions == null || questions.Count == 0)
+            if (questions == null)
             {
-                return;
+                return false;
             }
 
             // QuestionsList is rebuilt from whatever the delete call returns, keeping only each
@@ -829,9 +828,11 @@ public class Configuration:BaseClass, IDisposable
                     Mode = question.Mode
                 });
             }
+            return true;
         }
         catch
         {
+            return false;
         }
         finally
         {
