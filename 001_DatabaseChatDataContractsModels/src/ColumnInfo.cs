@@ -11,4 +11,8 @@ public class ColumnInfo
     public string DataType { get; set; } = string.Empty;
     public string? CharacterMaximumLength { get; set; }
     public string Semantic { get; set; } = string.Empty;
+
+    /// <summary>A copy of this column with another Semantic; the original is left as it is.</summary>
+    public ColumnInfo WithSemantic(string semantic) =>
+        new() { SchemaName = SchemaName, ColumnName = ColumnName, DataType = DataType, CharacterMaximumLength = CharacterMaximumLength, Semantic = semantic };
 }

@@ -340,7 +340,7 @@ public class FilterModal : ComponentBase
                     foreach (var col in TableMapSelection)
                     {
                         // Semantic is set on a copy, so the caller's column objects keep their own.
-                        list.Add(new ColumnInfo { SchemaName = col.SchemaName, ColumnName = col.ColumnName, DataType = col.DataType, CharacterMaximumLength = col.CharacterMaximumLength, Semantic = ColumnSemanticType.All.ToString() });
+                        list.Add(col.WithSemantic(ColumnSemanticType.All.ToString()));
                         // Holds the first column's name.
                         if (firstColMame.Length == 0) firstColMame = col.ColumnName;
                     }

@@ -345,7 +345,7 @@ namespace Host.DatabaseChat.Components.Pages.NaturalLanguage.Modals
                         // grouping entry is added for it.
                         List<ColumnInfo> tableColumns = Tables.FirstOrDefault(s => s.TableName == tableName)?.ColumnSelections ?? new List<ColumnInfo>();
                         // Semantic is set on copies, so the caller's Tables list keeps its own.
-                        tableColumns = tableColumns.Select(p => new ColumnInfo { SchemaName = p.SchemaName, ColumnName = p.ColumnName, DataType = p.DataType, CharacterMaximumLength = p.CharacterMaximumLength, Semantic = ColumnSemanticType.None.ToString() }).ToList();
+                        tableColumns = tableColumns.Select(p => p.WithSemantic(ColumnSemanticType.None.ToString())).ToList();
 
                         foreach (ColumnInfo column in tableColumns)
                         {

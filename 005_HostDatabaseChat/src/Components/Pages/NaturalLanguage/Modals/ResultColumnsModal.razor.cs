@@ -279,7 +279,7 @@ public class ResultColumnsModal : ComponentBase
                 var cols = Tables.FirstOrDefault(s => s.TableName == t)?.ColumnSelections ?? new List<ColumnInfo>();
 
                 // initialize per-column semantic to "Other", on copies so Tables keeps its own
-                cols = cols.Select(p => new ColumnInfo { SchemaName = p.SchemaName, ColumnName = p.ColumnName, DataType = p.DataType, CharacterMaximumLength = p.CharacterMaximumLength, Semantic = ColumnSemanticType.Other.ToString() }).ToList();
+                cols = cols.Select(p => p.WithSemantic(ColumnSemanticType.Other.ToString())).ToList();
                 // A table name with no matching entry in Tables gets an empty list, so the body
                 // shows "No columns were found" for it.
                 ColumnsByTable.Add(t, cols);

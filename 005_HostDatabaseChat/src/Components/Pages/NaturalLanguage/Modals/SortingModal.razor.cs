@@ -54,7 +54,7 @@ public partial class SortingModal : ComponentBase
                               ?? [];
 
                 // Semantic is set on copies, so the matching table selection keeps its own.
-                columns = columns.Select(p => new ColumnInfo { SchemaName = p.SchemaName, ColumnName = p.ColumnName, DataType = p.DataType, CharacterMaximumLength = p.CharacterMaximumLength, Semantic = ColumnSemanticType.String.ToString() }).ToList();
+                columns = columns.Select(p => p.WithSemantic(ColumnSemanticType.String.ToString())).ToList();
 
                 // This adds to the dictionary the parent passed in, so the parent's instance gains
                 // these entries too.
