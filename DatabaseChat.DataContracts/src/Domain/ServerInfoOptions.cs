@@ -1,7 +1,7 @@
 namespace DatabaseChat.Domain.DataContracts;
 
 /// <summary>
-/// The host's "ServerInfo" settings, as 005 Program.cs fills them.
+/// The host's "ServerInfo" settings, as the host's Program.cs fills them.
 /// </summary>
 public class ServerInfoOptions
 {
