@@ -8,11 +8,11 @@ namespace DatabaseChat.Infrastructure.Data.Helpers;
 /// <summary>
 /// Sends the given text as a GET request URL and returns the raw response body as JSON.
 /// </summary>
-public sealed class ApiConnectorXX
+public sealed class ApiConnector
 {
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ConnectionLabel _databaseConnectionType;
-    public ApiConnectorXX(
+    public ApiConnector(
        IHttpClientFactory httpClientFactory, ConnectionLabel databaseConnectionType)
     {
         _httpClientFactory = httpClientFactory;
