@@ -44,8 +44,7 @@ namespace DatabaseChat.Infrastructure.Data.SqlValidation.Query
             if (statement is not SelectStatement select)
                 return (false, "Only SELECT statements are allowed.");
 
-            var hasBadTSqlPattern = ContainsOnlySafeQueryHints(sql);
-            if (!hasBadTSqlPattern || select.Into != null)
+            if (!ContainsOnlySafeQueryHints(sql) || select.Into != null)
                 return (false, "Unsafe query hints or commands detected.");
 
             return (true, "");
