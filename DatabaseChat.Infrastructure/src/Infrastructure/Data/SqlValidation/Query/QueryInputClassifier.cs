@@ -17,12 +17,12 @@ namespace DatabaseChat.Infrastructure.Data.SqlValidation.Query
 
         private static bool LooksLikeSql(string text)
         {
-            var loweredEssence = text.Trim().ToLowerInvariant();
+            var lowered = text.Trim().ToLowerInvariant();
 
-            if (loweredEssence.StartsWith("select "))
+            if (lowered.StartsWith("select "))
                 return true;
 
-            if (loweredEssence.StartsWith("with "))
+            if (lowered.StartsWith("with "))
                 return true;
 
             string[] keywords =
@@ -48,7 +48,7 @@ namespace DatabaseChat.Infrastructure.Data.SqlValidation.Query
 
             foreach (var key in keywords)
             {
-                if (loweredEssence.Contains(key))
+                if (lowered.Contains(key))
                     score++;
             }
 
