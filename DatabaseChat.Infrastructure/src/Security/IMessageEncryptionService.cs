@@ -8,7 +8,7 @@ public interface IMessageEncryptionService
     /// The second text, server type and mode go in alongside the plaintext, as
     /// plaintext||sessionCode||profileKey||mode; with none of them the plaintext goes alone.
     /// </summary>
-    Task<DataContracts.Models.Security.EncryptedMessageEnvelope> EncryptAsync(
+    Task<EncryptedMessageEnvelope> EncryptAsync(
         string plainText,
         string? sessionCode = null,
         string? mode = null,
@@ -18,7 +18,7 @@ public interface IMessageEncryptionService
     /// <summary>
     /// Settings take only the plaintext, with no connection context.
     /// </summary>
-    Task<DataContracts.Models.Security.EncryptedMessageEnvelope> EncryptSettingsAsync(
+    Task<EncryptedMessageEnvelope> EncryptSettingsAsync(
         string plaintext,
         CancellationToken ct = default);
 
@@ -26,6 +26,6 @@ public interface IMessageEncryptionService
     /// Decrypts an envelope produced by either encrypt method.
     /// </summary>
     Task<string> DecryptAsync(
-        DatabaseChat.DataContracts.Models.Security.EncryptedMessageEnvelope envelope,
+        EncryptedMessageEnvelope envelope,
         CancellationToken ct = default);
 }
