@@ -13,10 +13,8 @@ namespace DatabaseChat.Infrastructure.Classes
             List<ConnectionGridRow> rows)
         {
             // A null role is stored as an empty string, so it still appears as one entry in Roles.
-            List<MergedConnectionGridRow> mergedRows = new List<MergedConnectionGridRow>();
-
             // First pass: true merge by shared row identity.
-            mergedRows = rows
+            List<MergedConnectionGridRow> mergedRows = rows
                 .GroupBy(r => new
                 {
                     r.Id,
@@ -66,9 +64,8 @@ namespace DatabaseChat.Infrastructure.Classes
         {
             // A null list is treated as empty and yields an empty result instead of throwing.
             rows ??= new List<ConnectionLabel>();
-            List<MergedConnectionGridRow> mergedRows = new List<MergedConnectionGridRow>();
 
-            mergedRows = rows
+            List<MergedConnectionGridRow> mergedRows = rows
                 .GroupBy(r => new
                 {
                     r.Id,
