@@ -68,9 +68,8 @@ namespace DatabaseChat.Shared
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
-            using var command = connection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
 
             command.CommandText = @"SELECT DISTINCT
 		h.""Id"",
@@ -145,9 +144,8 @@ ORDER BY ""CreatedAt"" DESC";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
-            using var command = connection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
             command.CommandText = @"select * from public.""QueryWorkspaceTableColumns"" where ""Active"" = true;";
 
             using var reader = await command.ExecuteReaderAsync();
@@ -531,13 +529,12 @@ ORDER BY m.""ConnectionId"";";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
             string sql = @"select ""DatabaseConnectionMasterId"",""Id"" from public.""DatabaseConnectionProfile"" 
 where ""Alias"" = $1	
 LIMIT 1;";
 
-            using var command = connection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
 
             command.CommandText = sql;            
 
@@ -665,10 +662,9 @@ LIMIT 1;";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
-            using var cmd = connection.CreateCommand();
-            using var command = connection.CreateCommand();
+            using var cmd = sameConnection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
 
             string sql = string.Empty;
             sql = @"update public.""DatabaseConnectionProfile"" set ""ConnectionString"" = $1
@@ -692,9 +688,9 @@ WHERE ""Id"" = $3";
             }
             finally
             {
-                if (connection.State == ConnectionState.Open)
+                if (sameConnection.State == ConnectionState.Open)
                 {
-                    await connection.CloseAsync();
+                    await sameConnection.CloseAsync();
                 }
             }
         }
@@ -760,11 +756,10 @@ WHERE ""Id"" = $3";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
             string sql = @"select ""IsSelected"" from public.""DatabaseConnectionProfile"" where ""Id"" = $1;";
 
-            using var command = connection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
             command.CommandText = sql;
             command.Parameters.Add(new Npgsql.NpgsqlParameter { Value = Id });
 
@@ -782,9 +777,9 @@ WHERE ""Id"" = $3";
             }
             finally
             {
-                if (connection.State == ConnectionState.Open)
+                if (sameConnection.State == ConnectionState.Open)
                 {
-                    await connection.CloseAsync();
+                    await sameConnection.CloseAsync();
                 }
             }
         }
@@ -798,11 +793,10 @@ WHERE ""Id"" = $3";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
             string sql = @"update public.""DatabaseConnectionProfile"" set ""IsSelected"" = $1 where ""Id"" = $2;";
 
-            using var command = connection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
             command.CommandText = sql;
             command.Parameters.Add(new Npgsql.NpgsqlParameter { Value = isSelected });
             command.Parameters.Add(new Npgsql.NpgsqlParameter { Value = Id });
@@ -820,9 +814,9 @@ WHERE ""Id"" = $3";
             }
             finally
             {
-                if (connection.State == ConnectionState.Open)
+                if (sameConnection.State == ConnectionState.Open)
                 {
-                    await connection.CloseAsync();
+                    await sameConnection.CloseAsync();
                 }
             }
         }
@@ -837,11 +831,10 @@ WHERE ""Id"" = $3";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
             string sql = @"SELECT current_setting('server_version');";
 
-            using var command = connection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
             command.CommandText = sql;            
 
             using var reader = await command.ExecuteReaderAsync();            
@@ -865,7 +858,6 @@ WHERE ""Id"" = $3";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
             string sql = string.Empty;
 
             if (string.IsNullOrEmpty(email) || email == "null")
@@ -907,7 +899,7 @@ WHERE A.""Email"" = $1 --AND A.""Active"" = true
 LIMIT 1;";
             }
 
-            using var command = connection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
             command.CommandText = sql;
             if (!string.IsNullOrEmpty(email) && email != "null")
             {
@@ -1010,10 +1002,9 @@ LIMIT 1;";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
-            using var cmd = connection.CreateCommand();
-            using var command = connection.CreateCommand();
+            using var cmd = sameConnection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
 
             string sql = string.Empty;
             if (question.ToLower().Trim() != "all")
@@ -1088,10 +1079,9 @@ WHERE ""Email"" = $1";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
             
 
-            using var command = connection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
 
             command.CommandText = @"INSERT INTO public.""AspNetUserHistory""
 (
@@ -1132,7 +1122,7 @@ WHERE NOT EXISTS (
                 await sameConnection.CloseAsync();
                 await sameConnection.OpenAsync();
             }
-            using var command1 = connection.CreateCommand();
+            using var command1 = sameConnection.CreateCommand();
 
             command1.CommandText = @"UPDATE public.""AspNetUserHistory""
 SET ""DatabaseConnectionProfileId"" = $1
@@ -1152,7 +1142,7 @@ WHERE ""Question"" = $2 AND ""Email"" = $3
                     await sameConnection.OpenAsync();
                 }
 
-                using var command2 = connection.CreateCommand();
+                using var command2 = sameConnection.CreateCommand();
                 command2.CommandText = @"UPDATE public.""AspNetUserHistory""
 SET ""AgentRunId"" = $1,
     ""PipelineMode"" = $2,
@@ -1219,9 +1209,8 @@ WHERE ""Question"" = $7 AND ""Email"" = $8
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
-            using var command = connection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
             command.CommandText = @"INSERT INTO public.""AgentComparisonTelemetry""
 (
     ""RequestId"", ""SessionId"", ""Email"", ""Mode"", ""Question"",
@@ -1387,9 +1376,8 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
-            using var command = connection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
 
             if (name)
             {
@@ -1555,7 +1543,6 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
             List<DbConnectionHelpers> dbConnectionHelpers = [];
 
@@ -1598,7 +1585,7 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
                     : 0;
             }
 
-            TableAndColumnHelper _tableAndColumnHelper = new(connection, Id);
+            TableAndColumnHelper _tableAndColumnHelper = new(sameConnection, Id);
             await _tableAndColumnHelper.AddTablesAndColumns(dbConnectionHelpers);
 
             Id = 1;
@@ -1651,7 +1638,6 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
             if (model.Ints is null || model.Roles is null || model.ConnectionString is null)
             {
@@ -1676,13 +1662,12 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
                 List<WorkspaceConnectionModel> rows = [];
 
                 name = string.Empty;
-                int IdValue = Convert.ToInt32(Id);
 
                 role = model.Roles.ElementAt(counter);
 
                 var newConnStr = model.ConnectionString.ElementAt(counter);
 
-                using var command = connection.CreateCommand();
+                using var command = sameConnection.CreateCommand();
 
                 command.CommandText = @"SELECT
      p.""Id"",
@@ -1733,7 +1718,7 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
                 command.Parameters.Add(new Npgsql.NpgsqlParameter
                 {
                     NpgsqlDbType = NpgsqlTypes.NpgsqlDbType.Integer,
-                    Value = IdValue
+                    Value = Id
                 });
 
                 using var reader = await command.ExecuteReaderAsync();
@@ -1783,7 +1768,6 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
                 }
 
 
-                var providerName = role;
                 dbRow!.Role = role;
                 name = rows.FirstOrDefault()?.Alias ?? string.Empty;
                 string prompt = string.Empty;
@@ -1795,7 +1779,7 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
                     var parts = StrictSqlSafetyValidator.GetPropertyValue(newConnStr);
                     dbName = parts?.InitialCatalog ?? string.Empty;
 
-                    baseConcept = BusinessConceptHelper.CreateBusinessConcept(name, providerName, rows, dbName);
+                    baseConcept = BusinessConceptHelper.CreateBusinessConcept(name, role, rows, dbName);
                     var optionalJoinsToTheLeft = rows.Where(r => r.IsSelected).ToList();
                     string leftId = baseConcept.BusinessConceptId.ToString();
 
@@ -1815,7 +1799,7 @@ ON CONFLICT (""RequestId"") DO NOTHING;";
                         };
                     }
 
-                    rightConcept = BusinessConceptHelper.CreateBusinessConcept(name, providerName, rows, alias1);
+                    rightConcept = BusinessConceptHelper.CreateBusinessConcept(name, role, rows, alias1);
 
                     prompt = BusinessConceptFormatter.ToBusinessConceptJoinPrompt(
                         baseConcept.Name, baseConcept, dbName, rightConcept.Name, rightConcept, alias1);
@@ -2079,9 +2063,8 @@ where ""Email"" = @UserEmail;";
             {
                 await sameConnection.OpenAsync();
             }
-            var connection = sameConnection;
 
-            using var command = connection.CreateCommand();
+            using var command = sameConnection.CreateCommand();
 
             command.CommandText = @"SELECT ""Id"", ""UserName"", ""KeyValues""
 FROM public.""AspNetUsers""

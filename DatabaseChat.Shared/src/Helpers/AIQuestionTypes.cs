@@ -35,8 +35,7 @@ namespace DatabaseChat.Shared.Helpers
         /// </summary>
         public static string TranslateTheOperation(string operation, string questionType, List<string> tableNames)
         {
-            var sql = questionType;
-            return sql;
+            return questionType;
         }
 
         /// <summary>

@@ -22,13 +22,12 @@ namespace DatabaseChat.Shared.Llm_Vector
                 throw new InvalidOperationException("Authentication mode is required.");
 
             var builder = new SqlConnectionStringBuilder();
-            var csb = builder;
-            csb.DataSource = model.Port is null ? model.Server : $"{model.Server},{model.Port}";
+            builder.DataSource = model.Port is null ? model.Server : $"{model.Server},{model.Port}";
             // Server and Database were checked non-blank above, so the null-forgiving operator is
             // backed by the checks.
-            csb.InitialCatalog = model.Database!;
-            csb.Encrypt = model.Encrypt;
-            csb.TrustServerCertificate = model.TrustServerCertificate;
+            builder.InitialCatalog = model.Database!;
+            builder.Encrypt = model.Encrypt;
+            builder.TrustServerCertificate = model.TrustServerCertificate;
 
             // Auth Mode is never empty
             switch (model.AuthMode.Value)
