@@ -2,7 +2,7 @@ using DatabaseChat.DataContracts.Models;
 
 namespace DatabaseChat.Shared.Llm_Vector
 {
-    // Chat_Execution_Flow.txt - keeps each session's messages in memory for the lifetime of the scope
+    // Keeps each session's messages in memory for the lifetime of the scope
     public class ChatRepository : IChatRepository
     {
         private readonly Dictionary<Guid, List<DatabaseChatMessage>> _messages = new();

@@ -2,7 +2,7 @@ using DatabaseChat.DataContracts.Models;
 
 namespace DatabaseChat.Shared.Llm_Vector
 {
-    //  Chat_Execution_Flow.txt - ChatService orchestrates Repository + LLM + VectorDB
+    // ChatService orchestrates Repository + LLM + VectorDB
     public class ChatService : IChatService
     {
         private readonly ILocalLLM _llm;

@@ -1,6 +1,6 @@
 namespace DatabaseChat.Shared.Llm_Vector
 {
-    // Chat_Execution_Flow.txt - In‑process local LLM integration
+    // In‑process local LLM integration
     public class LocalLlmService : ILocalLLM
     {
         /// <summary>

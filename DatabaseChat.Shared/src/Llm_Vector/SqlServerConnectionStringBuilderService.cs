@@ -3,7 +3,7 @@ using Microsoft.Data.SqlClient;
 
 namespace DatabaseChat.Shared.Llm_Vector
 {
-    // Chat_Execution_Flow.txt - Builder/services for wizards and config
+    // Builder/services for wizards and config
     public class SqlServerConnectionStringBuilderService : IConnectionStringBuilderService
     {
         public bool CanHandle(string provider) => provider.Equals("sqlserver", StringComparison.OrdinalIgnoreCase);
