@@ -12,7 +12,7 @@ public interface ISqlGenerationService
       string naturalLanguageQuery,
       string schema,
       string databaseType,
-      IOpenAiUserService openAiUserService,
+      IAiUserService aiUserService,
       CancellationToken cancellationToken = default);
 }
 
@@ -22,7 +22,7 @@ public sealed class SqlGenerationService : ISqlGenerationService
       string naturalLanguageQuery,
       string schema,
       string databaseType,
-      IOpenAiUserService openAiUserService,
+      IAiUserService aiUserService,
       CancellationToken cancellationToken = default)
   {
     // The prompt carries the schema text and database type so the model writes SQL in the right
@@ -30,7 +30,7 @@ public sealed class SqlGenerationService : ISqlGenerationService
     var prompt = AIQuestionTypes.BuildQueryValidationPrompt(
         naturalLanguageQuery, schema, databaseType);
 
-    var sql = await openAiUserService.AskAsync(prompt, cancellationToken);
+    var sql = await aiUserService.AskAsync(prompt, cancellationToken);
     // The model's reply is cleaned of extra wording before it is returned as SQL; it is not run or
     // checked here.
     return AIQuestionTypes.StripUnnecessaryWords(sql);

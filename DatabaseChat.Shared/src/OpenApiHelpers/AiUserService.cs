@@ -18,7 +18,7 @@ namespace DatabaseChat.Shared.OpenApiHelpers
         /// Picks the client by wire format; anything other than Anthropic or Ollama is assumed to
         /// speak the OpenAI protocol at the provider's endpoint.
         /// </summary>
-        public static IOpenAiUserService Create(
+        public static IAiUserService Create(
             string apiKey,
             string model,
             AiProviderInfo providerInfo,
@@ -37,10 +37,10 @@ namespace DatabaseChat.Shared.OpenApiHelpers
     }
 
     /// <summary>
-    /// Anthropic Messages API implementation of <see cref="IOpenAiUserService"/>.
+    /// Anthropic Messages API implementation of <see cref="IAiUserService"/>.
     /// Mirrors <see cref="OpenAiUserService"/>'s single-turn-with-prompt-context contract.
     /// </summary>
-    public sealed class AnthropicUserService : IOpenAiUserService
+    public sealed class AnthropicUserService : IAiUserService
     {
         private readonly string _apiKey;
         private readonly string _model;
@@ -131,7 +131,7 @@ namespace DatabaseChat.Shared.OpenApiHelpers
     /// Talks to a local or self-hosted Ollama daemon over its native /api/chat endpoint
     /// using non-streaming mode (one full response per request).
     /// </summary>
-    public sealed class OllamaUserService : IOpenAiUserService
+    public sealed class OllamaUserService : IAiUserService
     {
         // A shared, long-timeout HttpClient so repeated requests don't
         // each open a fresh connection against Ollama.
@@ -256,7 +256,7 @@ namespace DatabaseChat.Shared.OpenApiHelpers
         }
     }
 
-    public sealed class OpenAiUserService : IOpenAiUserService
+    public sealed class OpenAiUserService : IAiUserService
     {
         private readonly string _apiKey;
         private readonly string _model;

@@ -17,7 +17,7 @@ public interface IAgentRunContext
     string InitialCatalog { get; }
     IReadOnlyList<BusinessMetricDefinition>? MetricDefinitions { get; }
     bool OnPremiseOnly { get; }
-    IOpenAiUserService OpenAiUserService { get; }
+    IAiUserService OpenAiUserService { get; }
     SqlValidationPolicy? ValidationPolicy { get; }
 }
 
@@ -32,6 +32,6 @@ public sealed class AgentRunContext : IAgentRunContext
     public string InitialCatalog { get; set; } = "";
     public IReadOnlyList<BusinessMetricDefinition>? MetricDefinitions { get; set; }
     public bool OnPremiseOnly { get; set; }
-    public IOpenAiUserService OpenAiUserService { get; set; } = null!;
+    public IAiUserService OpenAiUserService { get; set; } = null!;
     public SqlValidationPolicy? ValidationPolicy { get; set; }
 }

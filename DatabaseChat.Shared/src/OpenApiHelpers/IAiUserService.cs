@@ -16,10 +16,10 @@ namespace DatabaseChat.Shared.OpenApiHelpers;
 /// <summary>
 /// Used by SqlGenerationService to send prompts and get back the reply text.
 /// </summary>
-public interface IOpenAiUserService
+public interface IAiUserService
 {
     /// <summary>
-    /// Sends a prompt to OpenAI and returns the response text.
+    /// Sends a prompt to the AI provider and returns the response text.
     /// </summary>
     Task<string> AskAsync(string prompt, CancellationToken cancellationToken = default);
 }
