@@ -21,15 +21,15 @@ public class TableAndColumnHelper
     private readonly DbConnection _connection;
     private readonly int _rowCount;
 
-    public TableAndColumnHelper(DbConnection dbContext, int rowCount)
+    public TableAndColumnHelper(DbConnection connection, int rowCount)
     {
-        _connection = dbContext;
+        _connection = connection;
         _rowCount = rowCount;
     }
 
-    public TableAndColumnHelper(DbConnection dbContext)
+    public TableAndColumnHelper(DbConnection connection)
     {
-        _connection = dbContext;
+        _connection = connection;
     }
 
     // For schema reads only; saving tables and columns needs the DbConnection forms.
@@ -618,7 +618,7 @@ WHERE NOT EXISTS
     }
     public async Task<DbConnection> CreateConnection(string providerName, string connectionString)
     {
-        string factoryName = ProviderNameToLower(providerName);
+        string factoryName = NormalizeProviderName(providerName);
         // The factory is registered under the normalized name on every call, which replaces any
         // earlier registration with that name. GetFactory receives the raw alias, so only the
         // short names it lists (such as "postgresql") get past this line.
@@ -682,7 +682,7 @@ WHERE NOT EXISTS
     /// <summary>
     /// Normalizes common provider names.
     /// </summary>
-    static string ProviderNameToLower(string providerName)
+    static string NormalizeProviderName(string providerName)
     {
         // Several spellings map to one driver name. For example, "postgres", "postgresql" and
         // "npgsql" all become "Npgsql".
@@ -839,7 +839,7 @@ WHERE NOT EXISTS
     {
         // The alias is normalized and then lower-cased, so the switch keys are the lower-case
         // driver names. An unknown alias throws NotSupportedException before any query is built.
-        return ProviderNameToLower(providerName).ToLower() switch
+        return NormalizeProviderName(providerName).ToLower() switch
         {
             // SQL Server / Azure SQL
             "microsoft.data.sqlclient" => @"
@@ -962,7 +962,7 @@ WHERE NOT EXISTS
 
         // The alias is normalized and then lower-cased, so the switch keys are the lower-case
         // driver names.
-        return ProviderNameToLower(providerName ?? string.Empty)?.ToLower() switch
+        return NormalizeProviderName(providerName ?? string.Empty)?.ToLower() switch
         {
             // SQL Server / Azure SQL
             "microsoft.data.sqlclient" => $@"
