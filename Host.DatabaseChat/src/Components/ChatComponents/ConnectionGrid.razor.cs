@@ -44,8 +44,8 @@ namespace Host.DatabaseChat.Components.ChatComponents
         private ConnectionTestResult? _testResult;
         private ConnectionStringWizard? modalWizard;
         private bool isModalVisible;
-        private List<ConnectionLabel> qx => _connectionLabels;
-        private List<ConnectionLabel> qy => _masterConnectionLabels;
+        private List<ConnectionLabel> ConnectionLabels => _connectionLabels;
+        private List<ConnectionLabel> ConnectionLabelsMaster => _masterConnectionLabels;
 
         private const string NotTestedMarkup =
             "<span class=\"text-secondary\" style=\"cursor:pointer\" title=\"Data Connection is not tested\">\U0001F5C4\uFE0F \u2794 \u26AA Not tested</span>";
@@ -102,10 +102,10 @@ namespace Host.DatabaseChat.Components.ChatComponents
             // The profile id parameter is always 0; the profile being edited is identified through
             // _model.DatabaseConnectionProfileId, which InvokeWizard sets.
             builder.AddComponentParameter(9, "DatabaseConnectionProfileId", 0);
-            builder.AddComponentParameter(10, "MasterList", qy);
+            builder.AddComponentParameter(10, "MasterList", ConnectionLabelsMaster);
             builder.AddComponentParameter(11, "OnSave", EventCallback.Factory.Create<string>(this, HandleSave));
             builder.AddComponentParameter(12, "OnCancel", EventCallback.Factory.Create(this, HandleCancel));
-            builder.AddComponentParameter(13, "AliasList", qx);
+            builder.AddComponentParameter(13, "AliasList", ConnectionLabels);
             builder.AddComponentParameter(14, "ActionType", "Update");
             // The same _model instance is passed on every render, so values set in InvokeWizard
             // reach the wizard without a new object.
@@ -348,7 +348,7 @@ namespace Host.DatabaseChat.Components.ChatComponents
 
                     // The master list loads only once; after it has items it is not fetched again
                     // on later parameter sets.
-                    if (qy == null || !qy.Any())
+                    if (ConnectionLabelsMaster == null || !ConnectionLabelsMaster.Any())
                     {
                         await LoadConnectionLabelMasterAsync();
                     }
@@ -553,7 +553,7 @@ namespace Host.DatabaseChat.Components.ChatComponents
             var handler = new SaveWizard(
                 Settings,
                 _model,
-                qy,
+                ConnectionLabelsMaster,
                 _databaseChatGateway, _encryptionService,
                 Convert.ToBoolean(detailsArgs[6]), RegistrationService);
 
