@@ -154,7 +154,7 @@ namespace Host.DatabaseChat.Components.ChatComponents
             builder.OpenComponent<TemplateColumn<ConnectionGridRow>>(0);
             builder.AddComponentParameter(1, "Title", "Connection Name");
             builder.AddComponentParameter(2, "SortBy", connectionSort);
-            builder.AddComponentParameter(3, "Sortable", (bool?)true);
+            builder.AddComponentParameter(3, "Sortable", true);
             builder.AddComponentParameter(4, "ChildContent",
                 (RenderFragment<ConnectionGridRow>)(row => cell => BuildNameCell(cell, row)));
             builder.CloseComponent();

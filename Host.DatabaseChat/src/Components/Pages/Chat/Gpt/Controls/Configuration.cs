@@ -135,7 +135,7 @@ public class Configuration:BaseClass, IDisposable
         }
 
         builder.OpenComponent<EditForm>(8);
-        builder.AddComponentParameter(9, "Model", (object)SettingsModel);
+        builder.AddComponentParameter(9, "Model", SettingsModel);
         builder.AddComponentParameter(10, "FormName", "ConfigurationPage");
         builder.AddComponentParameter(11, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, HandleValidSubmit));
         // The form body is built in a separate method, but it still renders inside this EditForm,
