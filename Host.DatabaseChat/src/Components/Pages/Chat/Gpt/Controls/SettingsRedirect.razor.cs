@@ -30,8 +30,6 @@ public class SettingsRedirect : BaseClass
 
     private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
     {
-        private static IComponentRenderMode ModeImpl => RenderMode.InteractiveServer;
-
-        public override IComponentRenderMode Mode => ModeImpl;
+        public override IComponentRenderMode Mode => RenderMode.InteractiveServer;
     }
 }
