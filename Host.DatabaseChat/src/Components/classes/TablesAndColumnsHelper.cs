@@ -68,8 +68,7 @@ namespace Host.DatabaseChat.Components.classes
             try
             {
                 var encryptedBody = await _encryptionService.EncryptAsync(messageText, string.Empty, mode);
-                var envelope = new EncryptedMessageEnvelope(encryptedBody.KeyId, encryptedBody.NonceBase64, encryptedBody.TagBase64, encryptedBody.CiphertextBase64) { };
-                return envelope;
+                return new EncryptedMessageEnvelope(encryptedBody.KeyId, encryptedBody.NonceBase64, encryptedBody.TagBase64, encryptedBody.CiphertextBase64);
             }
             catch (Exception ex)
             {

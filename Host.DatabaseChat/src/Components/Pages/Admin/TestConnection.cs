@@ -20,7 +20,7 @@ namespace Host.DatabaseChat.Components.Pages.Admin
 
             // The stored selected flag follows the test outcome, so a failed test clears a
             // previously selected connection as well as setting a working one.
-            var sr = await databaseChatGateway.SetIsSelected(id, result.Success);
+            await databaseChatGateway.SetIsSelected(id, result.Success);
  
             return result;
         }

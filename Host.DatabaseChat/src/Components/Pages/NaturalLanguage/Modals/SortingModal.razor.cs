@@ -41,9 +41,7 @@ public partial class SortingModal : ComponentBase
 
         if (TableNames.Count > 0)
         {
-            var tableKeys = TableNames;
-
-            foreach (var tableKey in tableKeys)
+            foreach (var tableKey in TableNames)
             {
                 // Tables already present in ColumnsByTable are left alone, so a caller-supplied
                 // column list wins over the one taken from Tables.
