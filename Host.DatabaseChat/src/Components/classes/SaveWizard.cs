@@ -57,7 +57,7 @@ public class SaveWizard
 
         // Split never yields null elements, so the ?? fallbacks never apply. Fewer than six parts
         // throws IndexOutOfRangeException before the try.
-        var result = parts[2] ?? string.Empty;   // connectionId
+        var connectionId = parts[2] ?? string.Empty;   // connectionId
 
         var profileId = parts[3] ?? string.Empty;       // profile id
         var alias = parts[4] ?? string.Empty;          // alias
@@ -71,7 +71,7 @@ public class SaveWizard
             IsSelected = true,
             Status = ConnectionTestStatus.Nottested.ToString(),
             AliasName = alias,
-            ConnectionId = result,
+            ConnectionId = connectionId,
             IsEdit = true,
             DatabaseType = databaseType
         };
@@ -157,8 +157,8 @@ public class SaveWizard
                     // Only a history value of 2 triggers a registration call.
                     if (historyValue == 2)
                     { 
-                        AddRegistration init = new AddRegistration(_settings, _registrationService, "Standalone", "1.0.0", "DatabaseChat");
-                        await init.SendRegistration(historyValue, row.DatabaseType ?? "sqlserver");
+                        AddRegistration registration = new AddRegistration(_settings, _registrationService, "Standalone", "1.0.0", "DatabaseChat");
+                        await registration.SendRegistration(historyValue, row.DatabaseType ?? "sqlserver");
                     }
                 }
             }
@@ -169,7 +169,7 @@ public class SaveWizard
                 returnedProfileId = 0;
             }
 
-            var gateway = new TablesAndColumnsHelper(_wizardDatabaseChatGateway, _encryptionService);
+            var tablesAndColumnsHelper = new TablesAndColumnsHelper(_wizardDatabaseChatGateway, _encryptionService);
 
             var gridRows = new List<ConnectionGridRow>();
 
@@ -182,7 +182,7 @@ public class SaveWizard
             // Merged gridrows is either sqlserver and/or oracle
             //
             var mergedRows = RollupMerged.Merge(gridRows);
-            await gateway.AddTableAndColumns(mergedRows);
+            await tablesAndColumnsHelper.AddTableAndColumns(mergedRows);
 
             //
             // Return the saved profile id
