@@ -414,14 +414,14 @@ public class DateRangeModal : ComponentBase
 
         if (TableNames.Count > 0)
         {
-            foreach (var tableNames in TableNames)
+            foreach (var tableName in TableNames)
             {
                 // Tables already in ColumnsByTable are skipped, so later parameter passes don't
                 // add the same columns again. The dictionary is the caller's instance, so the
                 // added entries outlive this dialog.
-                if (!ColumnsByTable.ContainsKey(tableNames))
+                if (!ColumnsByTable.ContainsKey(tableName))
                 {
-                    var selection = Tables.FirstOrDefault(x => x.TableName == tableNames);
+                    var selection = Tables.FirstOrDefault(x => x.TableName == tableName);
                     var columns = selection?.ColumnSelections ?? new List<ColumnInfo>();
                     foreach (var column in columns)
                     {
@@ -432,7 +432,7 @@ public class DateRangeModal : ComponentBase
                         if (column.DataType.ToString().Contains(ColumnSemanticType.Date.ToString(), StringComparison.InvariantCultureIgnoreCase))
                         {
                             column.Semantic = ColumnSemanticType.Date.ToString();
-                            if (ColumnsByTable.TryGetValue(tableNames, out var existing))
+                            if (ColumnsByTable.TryGetValue(tableName, out var existing))
                             {
                                 existing.Add(column);
                             }
@@ -440,14 +440,14 @@ public class DateRangeModal : ComponentBase
                             {
                                 var temp = new List<ColumnInfo>();
                                 temp.Add(column);
-                                ColumnsByTable.Add(tableNames, temp);
+                                ColumnsByTable.Add(tableName, temp);
                             }
 
                             // With no saved selection, each match overwrites the default, so the
                             // last date column of the last table wins rather than the first.
                             if (!hasPreviousSelection)
                             {
-                                _selectedTableName = tableNames;
+                                _selectedTableName = tableName;
                                 _selectedColumnName = column.ColumnName;
                             }
                         }

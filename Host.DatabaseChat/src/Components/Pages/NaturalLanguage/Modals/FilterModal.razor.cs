@@ -334,15 +334,15 @@ public class FilterModal : ComponentBase
                 {
                     // If the table isn't in Tables or has no column selections, the list stays
                     // empty and the table is skipped.
-                    var TableMapSelection = Tables.FirstOrDefault(s => s.TableName == tableName)?.ColumnSelections ?? new List<ColumnInfo>();
+                    var columnSelections = Tables.FirstOrDefault(s => s.TableName == tableName)?.ColumnSelections ?? new List<ColumnInfo>();
                     var list = new List<ColumnInfo>();
-                    string firstColMame = string.Empty;
-                    foreach (var col in TableMapSelection)
+                    string firstColumnName = string.Empty;
+                    foreach (var col in columnSelections)
                     {
                         // Semantic is set on a copy, so the caller's column objects keep their own.
                         list.Add(col.WithSemantic(ColumnSemanticType.All.ToString()));
                         // Holds the first column's name.
-                        if (firstColMame.Length == 0) firstColMame = col.ColumnName;
+                        if (firstColumnName.Length == 0) firstColumnName = col.ColumnName;
                     }
                     if (list.Count > 0)
                     {
@@ -353,7 +353,7 @@ public class FilterModal : ComponentBase
                         if (!hasExistingFilter)
                         {
                             _selectedTableName = tableName;
-                            _selectedColumnName = firstColMame;
+                            _selectedColumnName = firstColumnName;
                         }
                     }
                 }

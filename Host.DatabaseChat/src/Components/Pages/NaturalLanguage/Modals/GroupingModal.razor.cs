@@ -45,7 +45,7 @@ namespace Host.DatabaseChat.Components.Pages.NaturalLanguage.Modals
         [Parameter]
         public EventCallback OnCancel { get; set; }
 
-        private QueryGroupDefinition _pendingColumns = new QueryGroupDefinition();
+        private QueryGroupDefinition _pendingGroup = new QueryGroupDefinition();
         private string SelectedAggregateText = QueryAggregateType.Count.ToString();
         private QueryAggregateType _selectedFunction;
 
@@ -425,14 +425,14 @@ namespace Host.DatabaseChat.Components.Pages.NaturalLanguage.Modals
         private Task Save()
         {
             if (string.IsNullOrEmpty(_selectedColumnName)) return Task.CompletedTask;
-            _pendingColumns = new QueryGroupDefinition
+            _pendingGroup = new QueryGroupDefinition
             {
                 TableName = _selectedTableName ?? string.Empty,
                 ColumnName = _selectedColumnName ?? string.Empty,
                 AggregateType = _selectedFunction
             };
 
-            return OnSave.InvokeAsync(_pendingColumns);
+            return OnSave.InvokeAsync(_pendingGroup);
         }
 
         /// <summary>
