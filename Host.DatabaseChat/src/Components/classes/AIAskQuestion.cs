@@ -11,9 +11,9 @@ namespace Host.DatabaseChat.Components.classes
     {
         private readonly IDatabaseChatGateway _databaseChatGateway;
         private readonly global::DatabaseChat.Security.IMessageEncryptionService _encryptionService;
-        public AIAskQuestion(IDatabaseChatGateway databaseDatabaseChatGateway, global::DatabaseChat.Security.IMessageEncryptionService encryptionService)
+        public AIAskQuestion(IDatabaseChatGateway databaseChatGateway, global::DatabaseChat.Security.IMessageEncryptionService encryptionService)
         {
-            _databaseChatGateway = databaseDatabaseChatGateway;
+            _databaseChatGateway = databaseChatGateway;
             _encryptionService = encryptionService;
         }
         /// <summary>
@@ -33,11 +33,11 @@ namespace Host.DatabaseChat.Components.classes
             var plainText = JsonSerializer.Serialize(initialAskQuestion);
             // If encryption throws, EncryptPlainText returns an envelope with KeyId "error", and
             // the call ends with null instead of sending it to the gateway.
-            var encryptedOData = await EncryptPlainText(plainText, "DatabaseAssistant");
-            if (encryptedOData.KeyId == "error") return null;
+            var encryptedQuestion = await EncryptPlainText(plainText, "DatabaseAssistant");
+            if (encryptedQuestion.KeyId == "error") return null;
 
             global::DatabaseChat.Shared.Model.ServiceResult<global::DatabaseChat.DataContracts.Models.Security.EncryptedMessageEnvelope> serviceResult =
-                await _databaseChatGateway.GetQuestionData(encryptedOData);
+                await _databaseChatGateway.GetQuestionData(encryptedQuestion);
 
             if (!serviceResult.Success || serviceResult.Data == null)
             {
