@@ -18,7 +18,7 @@ public partial class AboutDatabaseChat : BaseClass, IDisposable
 
 	private string? frameworkDescription;
 
-	private string? verionString;
+	private string? versionString;
 
 	private string? osDescription;
 
@@ -77,7 +77,7 @@ public partial class AboutDatabaseChat : BaseClass, IDisposable
 					Console.WriteLine("Version: " + obj["Version"]?.ToString());
 					Console.WriteLine("Build Number: " + obj["BuildNumber"]?.ToString());
 					// With several result objects the last caption wins.
-					verionString = obj["Caption"].ToString() ?? string.Empty;
+					versionString = obj["Caption"].ToString() ?? string.Empty;
 				}
 			}
 		}
