@@ -46,7 +46,7 @@ public class Common
     return currentLabel?.Alias ?? string.Empty;
 }
     //Returns the list of connection labels/aliases from localstorage, typically called when initializing the Create/Edit flow
-    public async Task<List<ConnectionLabel>> GetProviderDisplayName(Services.LocalStorageService localStorage, int databaseConnectionProfileId)
+    public async Task<List<ConnectionLabel>> GetConnectionLabels(Services.LocalStorageService localStorage, int databaseConnectionProfileId)
     {
         // Fetch the alias list from localStorage
         var labelsJson = await localStorage.GetLocalAsync("aliasList");
