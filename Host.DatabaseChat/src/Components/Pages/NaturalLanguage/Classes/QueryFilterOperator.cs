@@ -1,8 +1,7 @@
 namespace Host.DatabaseChat.Components.Pages.NaturalLanguage.Classes
 {
     /// <summary>
-    /// Declared in the file named after FeedbackRequest; the last three members take two or more
-    /// values rather than one.
+    /// The last three members take two or more values rather than one.
     /// </summary>
     public enum QueryFilterOperator
     {
