@@ -639,7 +639,7 @@ LIMIT 1;";
             };
         }
 
-        public async Task<ServiceResult<string>> SaveConnectionSting(EncryptedMessageEnvelope envelope)
+        public async Task<ServiceResult<string>> SaveConnectionString(EncryptedMessageEnvelope envelope)
         {
             var decryptedPayload = await _encryptionService.DecryptAsync(envelope);
             if (decryptedPayload is null || string.IsNullOrWhiteSpace(decryptedPayload))

@@ -495,7 +495,7 @@ namespace Host.DatabaseChat.Components.ChatComponents
                 var envelope = await EncryptPlainText(plainJson,
                     mode: "NaturalLanguage",
                     server: "sqlserver");
-                var saveResult = await _databaseChatGateway.SaveConnectionSting(envelope);
+                var saveResult = await _databaseChatGateway.SaveConnectionString(envelope);
 
                 // A failed result, a null payload or a blank payload each return without a
                 // message, but the finally block still navigates.

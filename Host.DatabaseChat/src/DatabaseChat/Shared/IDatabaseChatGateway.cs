@@ -16,7 +16,7 @@ namespace DatabaseChat.Shared
         /// </summary>
         Task<ServiceResult<WizardMasterAndProfileId?>> GetWizardIds(string aliasName);
         Task<ServiceResult<string>> SaveUserData(EncryptedMessageEnvelope envelope);
-        Task<ServiceResult<string>> SaveConnectionSting(EncryptedMessageEnvelope envelope);
+        Task<ServiceResult<string>> SaveConnectionString(EncryptedMessageEnvelope envelope);
         Task<ServiceResult<string>> DeleteConnectionString(string id);
         /// <summary>
         /// Keyed by email in plain text, unlike the envelope-based saves.

@@ -37,7 +37,7 @@ public class StandaloneDatabaseChatGateway : IDatabaseChatGateway
     /// The misspelled name matches both the interface member and the SharedLib method. Renaming it
     /// means changing all three together.
     /// </summary>
-    public Task<ServiceResult<string>> SaveConnectionSting(EncryptedMessageEnvelope envelope) => _sharedLib.SaveConnectionSting(envelope);
+    public Task<ServiceResult<string>> SaveConnectionString(EncryptedMessageEnvelope envelope) => _sharedLib.SaveConnectionString(envelope);
 
     public Task<ServiceResult<string>> DeleteConnectionString(string id) => _sharedLib.DeleteConnectionString(id);
 
