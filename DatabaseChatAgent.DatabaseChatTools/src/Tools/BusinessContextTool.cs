@@ -7,7 +7,7 @@ namespace DatabaseChatAgent.DatabaseChatTools.Tools;
 
 /// <summary>
 /// Builds an AI-readable description of the selected workspace's tables/columns for a named business concept (e.g. "Sales", "Customers").
-/// Wraps the existing <see cref="IBusinessContextService.ToBusinessConceptPrompt"/> — the AI should call this alongside <see cref="SchemaInspectionTool"/>
+/// Wraps the existing <see cref="IBusinessContextService.ToBusinessConceptPrompt"/> — the AI should call this alongside <see cref="SchemaMetadataTool"/>
 /// to assemble a real schema string before calling <see cref="SqlGenerationTool"/>, rather than passing a free-form schemaContext blob.
 /// </summary>
 public sealed class BusinessContextTool : IAgentTool

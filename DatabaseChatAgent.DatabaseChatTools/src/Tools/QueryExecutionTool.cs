@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 namespace DatabaseChatAgent.DatabaseChatTools.Tools;
 
 /// <summary>
-/// Executes a SQL string already confirmed against the active connection's real schema by <see cref="QueryValidationTool"/> — never this
+/// Executes a SQL string already confirmed against the active connection's real schema by <see cref="SqlValidationTool"/> — never this
 /// tool's own input directly. Takes a validatedQueryId: per-query max-row cap, structured <see cref="AgentToolExecutionResult"/> failures
 /// with actionable recovery guidance, and a capped observation-id-keyed result summary that never dumps a full result set back into the
 /// model's context.

@@ -11,7 +11,7 @@ namespace DatabaseChatAgent.DatabaseChatTools.Tools;
 /// if the run context carries a validation policy, against that policy (via
 /// <see cref="ISqlValidationService.ValidateAgainstPolicy"/>) - and, on success, stores the exact
 /// validated SQL-plus-purpose pair under a <see cref="Guid"/> ("<c>validatedQueryId</c>") so
-/// <see cref="SqlExecutionTool"/> can specify only that id to run it rather than the raw SQL text.
+/// <see cref="QueryExecutionTool"/> can specify only that id to run it rather than the raw SQL text.
 /// <c>purpose</c> is a short human-readable description of why this query is needed — audit/trace
 /// metadata only, never an execution-authorization signal (the id itself is what authorizes
 /// execution).
