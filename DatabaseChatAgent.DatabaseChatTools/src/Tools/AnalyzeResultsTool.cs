@@ -64,7 +64,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
         {
             // Each operation returns both the result JSON and a one-line summary; a null result
             // marks an unknown operation name, which is matched case-sensitively.
-            var (resultJson, columnsJson) = args.Operation switch
+            var (resultJson, summary) = args.Operation switch
             {
                 "compare" => Compare(observations, args.Metric, args.GroupBy),
                 "percentageChange" => PercentageChange(observations, args.Metric, args.GroupBy),
@@ -82,13 +82,13 @@ public sealed class AnalyzeResultsTool : IAgentTool
 
             // Every successful result is stored as an artifact linked to its source observation
             // ids before being returned, so the caller can cite it later by artifactId.
-            var artifact = _workspace.AddArtifact(_runContext.AgentRunId, args.Operation, observations.Select(o => o.ObservationId).ToList(), resultJson, columnsJson);
+            var artifact = _workspace.AddArtifact(_runContext.AgentRunId, args.Operation, observations.Select(o => o.ObservationId).ToList(), resultJson, summary);
             return Task.FromResult(AgentToolExecutionResult.Ok(JsonSerializer.Serialize(new
             {
                 artifactId = artifact.ArtifactId,
                 operation = args.Operation,
                 result = JsonSerializer.Deserialize<JsonElement>(resultJson),
-                resultColumns = columnsJson
+                resultColumns = summary
             })));
         }
         catch (AnalysisArgumentException ex)
@@ -110,7 +110,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
         }
     }
 
-    private static (string? ResultJson, string ResultColumns) Compare(List<QueryObservation> observations, string metric, string? groupBy)
+    private static (string? ResultJson, string Summary) Compare(List<QueryObservation> observations, string metric, string? groupBy)
     {
         // Two observations plus groupBy compares matching groups side by side. One observation
         // plus groupBy lists each group's total. Anything else reports one ungrouped or grouped
@@ -151,7 +151,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
         return (JsonSerializer.Serialize(result0), $"Compared totals across {observations.Count} observation(s).");
     }
 
-    private static (string? ResultJson, string ResultColumns) PercentageChange(List<QueryObservation> observations, string metric, string? groupBy)
+    private static (string? ResultJson, string Summary) PercentageChange(List<QueryObservation> observations, string metric, string? groupBy)
     {
         if (observations.Count == 1)
         {
@@ -210,7 +210,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
         return (JsonSerializer.Serialize(result), $"Computed percentage change across {result.Count} group(s).");
     }
 
-    private static (string? ResultJson, string ResultColumns) Rank(List<QueryObservation> observations, string metric, string? groupBy)
+    private static (string? ResultJson, string Summary) Rank(List<QueryObservation> observations, string metric, string? groupBy)
     {
         List<(string Group, decimal Value)> rows;
         if (groupBy is not null)
@@ -247,7 +247,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
         return (JsonSerializer.Serialize(ranked), $"Ranked {ranked.Count} item(s) by {metric}.");
     }
 
-    private static (string? ResultJson, string ResultColumns) Trend(List<QueryObservation> observations, string metric)
+    private static (string? ResultJson, string Summary) Trend(List<QueryObservation> observations, string metric)
     {
         if (observations.Count < 2)
         {
@@ -269,7 +269,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
         }), $"Trend across {values.Count} observations is {direction}.");
     }
 
-    private static (string? ResultJson, string ResultColumns) Outlier(List<QueryObservation> observations, string metric, string? groupBy)
+    private static (string? ResultJson, string Summary) Outlier(List<QueryObservation> observations, string metric, string? groupBy)
     {
         if (groupBy is null)
         {
@@ -304,7 +304,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
         return (JsonSerializer.Serialize(rows), $"{outlierCount} of {rows.Count} group(s) flagged as outliers (|z| > 2).");
     }
 
-    private static (string? ResultJson, string ResultColumns) Correlate(List<QueryObservation> observations, string metric, string? metric2, string? groupBy)
+    private static (string? ResultJson, string Summary) Correlate(List<QueryObservation> observations, string metric, string? metric2, string? groupBy)
     {
         if (string.IsNullOrWhiteSpace(metric2))
         {
