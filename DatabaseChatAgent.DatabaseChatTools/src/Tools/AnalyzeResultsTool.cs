@@ -141,14 +141,14 @@ public sealed class AnalyzeResultsTool : IAgentTool
             return (JsonSerializer.Serialize(result), $"Compared {result.Count} group(s) within 1 observation.");
         }
 
-        var result0 = observations.Select(o => new
+        var totals = observations.Select(o => new
         {
             observationId = o.ObservationId,
             purpose = o.Purpose,
             total = GroupedTotals(o, metric, groupBy)
         }).ToList();
 
-        return (JsonSerializer.Serialize(result0), $"Compared totals across {observations.Count} observation(s).");
+        return (JsonSerializer.Serialize(totals), $"Compared totals across {observations.Count} observation(s).");
     }
 
     private static (string? ResultJson, string Summary) PercentageChange(List<QueryObservation> observations, string metric, string? groupBy)
