@@ -145,7 +145,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
         {
             observationId = o.ObservationId,
             purpose = o.Purpose,
-            total = GroupedTotals(o, metric, groupBy)
+            total = GrandTotal(o, metric, groupBy)
         }).ToList();
 
         return (JsonSerializer.Serialize(totals), $"Compared totals across {observations.Count} observation(s).");
@@ -232,7 +232,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
         {
             // Without groupBy each observation becomes one ranked item labelled by its Purpose;
             // two observations with the same Purpose stay as separate items.
-            rows = observations.Select(o => (o.Purpose, GroupedTotals(o, metric, null))).ToList();
+            rows = observations.Select(o => (o.Purpose, GrandTotal(o, metric, null))).ToList();
         }
 
         // OrderByDescending is a stable sort, so ties keep their input order but still get
@@ -257,7 +257,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
         // Only the first and last totals set direction and percentage; the middle values are
         // reported but do not affect either. For totals 100, 50, 120 the trend is increasing by
         // 20.00.
-        var values = observations.Select(o => GroupedTotals(o, metric, null)).ToList();
+        var values = observations.Select(o => GrandTotal(o, metric, null)).ToList();
         var direction = values[^1] > values[0] ? "increasing" : values[^1] < values[0] ? "decreasing" : "flat";
         decimal? changePercentage = values[0] == 0 ? null : Math.Round((values[^1] - values[0]) / values[0] * 100m, 2);
 
@@ -364,8 +364,8 @@ public sealed class AnalyzeResultsTool : IAgentTool
     {
         if (groupBy is null)
         {
-            var totalA = GroupedTotals(a, metric, null);
-            var totalB = GroupedTotals(b, metric, null);
+            var totalA = GrandTotal(a, metric, null);
+            var totalB = GrandTotal(b, metric, null);
             return new List<GroupDelta> { new("total", totalA, totalB) };
         }
 
@@ -382,7 +382,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
     /// <summary>
     /// Sum of all group totals, which equals the plain metric sum whatever the grouping.
     /// </summary>
-    private static decimal GroupedTotals(QueryObservation observation, string metric, string? groupBy)
+    private static decimal GrandTotal(QueryObservation observation, string metric, string? groupBy)
     {
         return GroupTotals(observation, metric, groupBy).Sum(g => g.Value);
     }
@@ -392,7 +392,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
         if (groupBy is null)
         {
             // With no groupBy the whole observation collapses to one "total" row, which
-            // GroupedTotals then sums again unchanged.
+            // GrandTotal then sums again unchanged.
             yield return ("total", observation.Data.Sum(row => ToDecimal(row.GetValueOrDefault(metric))));
             yield break;
         }
