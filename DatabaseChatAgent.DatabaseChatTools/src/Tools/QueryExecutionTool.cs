@@ -199,7 +199,7 @@ public sealed partial class QueryExecutionTool : IAgentTool
         var observation = _workspace.AddObservation(_runContext.AgentRunId, storedQuery.Id, storedQuery.Purpose, columns, returnedRows, wasTruncated);
         // A zero-row result gets a strong "final answer" note to stop the model from spending
         // budget on confirmation queries.
-        var preview = observation.RowCount == 0
+        var note = observation.RowCount == 0
             ? "This query executed successfully and returned zero rows. Treat this as a complete, valid, FINAL answer: it means no records satisfy the requested condition. Do not run another query to double-check, sanity-check, or 'verify the logic wasn't at fault' - a zero-row result is not evidence of a mistake and needs no confirmation query, and the user does not want to see a broader/unfiltered result set that doesn't answer what they asked. The only valid reason to re-query is concrete evidence - already in hand from get_schema, get_business_context, or an earlier query in this run - that THIS query specifically used the wrong table, column, join, or filter; a general wish to reassure yourself is not concrete evidence. Compose your final answer directly from this zero-row result now."
             : "Full result stored under this observationId - use analyze_results for comparisons/rankings/percentage changes instead of reasoning over just the preview.";
 
@@ -215,7 +215,7 @@ public sealed partial class QueryExecutionTool : IAgentTool
                     columns,
                     wasTruncated,
                     preview = returnedRows.Take(PreviewRowCount).ToList(),
-                    note = preview
+                    note
                 }),
             serializedOutputSummary);
     }
