@@ -26,7 +26,7 @@ public sealed class AnthropicAgentModelClient : IAgentModelClient
     private readonly string _model;
     private readonly int? _maxOutputTokens;
 
-    public AnthropicAgentModelClient(string apiKey, string model = DefaultModel, int? maxOutputTokens = 2000)
+    public AnthropicAgentModelClient(string apiKey, string model = DefaultModel, int? maxOutputTokens = DefaultMaxTokens)
     {
         // A missing or whitespace key fails here, before any client is built.
         if (string.IsNullOrWhiteSpace(apiKey))
