@@ -72,7 +72,7 @@ public sealed class AnalyzeResultsTool : IAgentTool
                 "trend" => Trend(observations, args.Metric),
                 "outlier" => Outlier(observations, args.Metric, args.GroupBy),
                 "correlate" => Correlate(observations, args.Metric, args.Metric2, args.GroupBy),
-                _ => ((string?)null, (string?)null)
+                _ => (null, null)
             };
 
             if (resultJson is null)
