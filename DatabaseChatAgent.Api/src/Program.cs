@@ -67,7 +67,7 @@ app.MapPost("/agent/run", async (AgentRunRequestDto request, HttpContext http, A
     context.InitialCatalog = request.InitialCatalog ?? "";
     context.MetricDefinitions = request.MetricDefinitions;
     context.OnPremiseOnly = request.OnPremiseOnly;
-    context.OpenAiUserService = AiUserServiceFactory.Create(request.OpenAiApiKey, model, provider, request.ProviderBaseUrl);
+    context.AiUserService = AiUserServiceFactory.Create(request.OpenAiApiKey, model, provider, request.ProviderBaseUrl);
     context.ValidationPolicy = request.ValidationPolicy is { } vp
         ? new SqlValidationPolicy
         {

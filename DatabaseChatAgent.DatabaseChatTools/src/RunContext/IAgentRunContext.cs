@@ -17,7 +17,7 @@ public interface IAgentRunContext
     string InitialCatalog { get; }
     IReadOnlyList<BusinessMetricDefinition>? MetricDefinitions { get; }
     bool OnPremiseOnly { get; }
-    IAiUserService OpenAiUserService { get; }
+    IAiUserService AiUserService { get; }
     SqlValidationPolicy? ValidationPolicy { get; }
 }
 
@@ -32,6 +32,6 @@ public sealed class AgentRunContext : IAgentRunContext
     public string InitialCatalog { get; set; } = "";
     public IReadOnlyList<BusinessMetricDefinition>? MetricDefinitions { get; set; }
     public bool OnPremiseOnly { get; set; }
-    public IAiUserService OpenAiUserService { get; set; } = null!;
+    public IAiUserService AiUserService { get; set; } = null!;
     public SqlValidationPolicy? ValidationPolicy { get; set; }
 }

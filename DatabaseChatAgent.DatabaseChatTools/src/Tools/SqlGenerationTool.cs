@@ -102,7 +102,7 @@ public sealed class SqlGenerationTool : IAgentTool
             args.NaturalLanguageQuery!,
             args.Schema ?? string.Empty,
             _runContext.Connection.DatabaseType ?? "sqlserver",
-            _runContext.OpenAiUserService,
+            _runContext.AiUserService,
             cancellationToken);
 
         return AgentToolExecutionResult.Ok(sql);
