@@ -57,7 +57,7 @@ public class SaveWizard
 
         // Split never yields null elements, so the ?? fallbacks never apply. Fewer than six parts
         // throws IndexOutOfRangeException before the try.
-        var connectionId = parts[2] ?? string.Empty;   // connectionId
+        var connectionId = parts[2] ?? string.Empty;
 
         var profileId = parts[3] ?? string.Empty;       // profile id
         var alias = parts[4] ?? string.Empty;          // alias
